@@ -27,6 +27,11 @@ public static class StorageDriveSelector
 
     public static bool ShouldAvoidSystemDrive()
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            return false; // 系统盘（C 盘）仅 Windows 存在
+        }
+
         var fixedDrives = GetFixedReadyDrives();
         if (fixedDrives.Count < 2)
         {

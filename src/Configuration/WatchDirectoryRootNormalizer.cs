@@ -97,8 +97,9 @@ public static class WatchDirectoryRootNormalizer
         try
         {
             var fullPath = Path.GetFullPath(path.Trim()).TrimEnd('\\', '/');
-            var driveRoot = Path.GetPathRoot(fullPath)?.TrimEnd('\\', '/');
-            if (string.IsNullOrWhiteSpace(driveRoot))
+            var pathRoot = Path.GetPathRoot(fullPath);
+            var driveRoot = pathRoot?.TrimEnd('\\', '/');
+            if (string.IsNullOrWhiteSpace(pathRoot))
             {
                 return true;
             }

@@ -28,7 +28,11 @@ public sealed class WatchDirectoryCoordinator : IDisposable
             _backupWatcher.FileChanged += OnFileChanged;
 
             var dirs = directories.ToArray();
-            _nativeWatcher.WatchDirectories(dirs);
+            if (OperatingSystem.IsWindows())
+            {
+                _nativeWatcher.WatchDirectories(dirs);
+            }
+
             _backupWatcher.WatchDirectories(dirs);
 
             foreach (var dir in dirs)

@@ -184,3 +184,44 @@ public sealed class WatchDirectoryIntegrityReport
 
     public string? DuplicateWarning { get; init; }
 }
+
+public sealed class WatchDirectoryIntegrityEntry
+{
+    public string Path { get; init; } = string.Empty;
+    public bool Exists { get; init; }
+    public int DicomLikeFiles { get; set; }
+    public int ReadyFiles { get; set; }
+    public int PendingFiles { get; set; }
+    public int InvalidFiles { get; set; }
+    public List<WatchSubFolderStats> SubFolders { get; } = new();
+    public List<string> Issues { get; } = new();
+    public List<string> SampleIssues { get; } = new();
+}
+
+public sealed class WatchDirectoryIntegrityTotals
+{
+    public int DirectoryCount { get; set; }
+    public int DicomLikeFiles { get; set; }
+    public int ReadyFiles { get; set; }
+    public int PendingFiles { get; set; }
+    public int InvalidFiles { get; set; }
+    public int UniqueStudyCount { get; set; }
+    public int UniqueInstanceCount { get; set; }
+    public int EstimatedDuplicateFiles { get; set; }
+
+    public void Add(WatchDirectoryIntegrityEntry entry)
+    {
+        DirectoryCount++;
+        DicomLikeFiles += entry.DicomLikeFiles;
+        ReadyFiles += entry.ReadyFiles;
+        PendingFiles += entry.PendingFiles;
+        InvalidFiles += entry.InvalidFiles;
+    }
+}
+
+public sealed class WatchSubFolderStats
+{
+    public string Name { get; init; } = string.Empty;
+    public string Path { get; init; } = string.Empty;
+    public int DicomLikeFiles { get; init; }
+}

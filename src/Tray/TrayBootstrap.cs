@@ -17,7 +17,7 @@ public static class TrayBootstrap
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
-        using var splash = new StartupSplashForm();
+        var splash = new StartupSplashWindow();
         splash.Show();
         splash.SetStatus("启动中…");
         Application.DoEvents();

@@ -16,3 +16,10 @@ public sealed class TransferPolicy
     public bool VerifyChecksum { get; set; } = true;
     public string ChecksumAlgorithm { get; set; } = "SHA256";
 }
+
+public sealed class DirectoryManifestEntry
+{
+    public string Key { get; set; } = string.Empty;
+    public string Path { get; set; } = string.Empty;
+    public bool Exists { get; set; }
+}

@@ -75,3 +75,32 @@ public sealed class MediaInfoListResponse
     public int PageSize { get; init; }
     public IReadOnlyList<MediaInfoCategoryPage>? Categories { get; init; }
 }
+
+public sealed class MediaCategoryDefinition
+{
+    public string Category { get; init; } = string.Empty;
+    public string Label { get; init; } = string.Empty;
+    public string Description { get; init; } = string.Empty;
+}
+
+public sealed class MediaInfoCategoryPage
+{
+    public string Category { get; init; } = string.Empty;
+    public string Label { get; init; } = string.Empty;
+    public IReadOnlyList<MediaInfoItem> Items { get; init; } = Array.Empty<MediaInfoItem>();
+    public int TotalCount { get; init; }
+    public int Page { get; init; }
+    public int PageSize { get; init; }
+}
+
+public sealed class MediaInfoQueryFilter
+{
+    public string? Category { get; set; }
+    public string? PatientName { get; set; }
+    public string? PatientId { get; set; }
+    public string? StudyDateFrom { get; set; }
+    public string? StudyDateTo { get; set; }
+    public bool ReadyOnly { get; set; }
+    public int Page { get; set; } = 1;
+    public int PageSize { get; set; } = 20;
+}

@@ -32,3 +32,13 @@ public sealed class StudyFileManifest
     public string PanoramicRawNpyUrl { get; set; } = string.Empty;
     public IReadOnlyList<ManifestFileEntry> Files { get; set; } = Array.Empty<ManifestFileEntry>();
 }
+
+public sealed class ManifestFileEntry
+{
+    public string SopInstanceUid { get; set; } = string.Empty;
+    public string SeriesInstanceUid { get; set; } = string.Empty;
+    public string FileName { get; set; } = string.Empty;
+    public long SizeBytes { get; set; }
+    public string Sha256 { get; set; } = string.Empty;
+    public string DownloadUrl { get; set; } = string.Empty;
+}

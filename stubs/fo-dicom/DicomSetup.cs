@@ -1,0 +1,51 @@
+// Stand-in for fo-dicom 5 (FellowOakDicom), which no package registry here serves.
+// Only the setup calls Program.cs makes; there is no codec and no image manager behind them.
+using Microsoft.Extensions.DependencyInjection;
+
+namespace FellowOakDicom
+{
+    public sealed class DicomSetupBuilder
+    {
+        private readonly IServiceCollection _services = new ServiceCollection();
+
+        public DicomSetupBuilder RegisterServices(Action<IServiceCollection> register)
+        {
+            register(_services);
+            return this;
+        }
+
+        public void Build()
+        {
+            _services.BuildServiceProvider();
+        }
+    }
+
+    public static class DicomServiceCollectionExtensions
+    {
+        public static IServiceCollection AddFellowOakDicom(this IServiceCollection services) => services;
+
+        public static IServiceCollection AddTranscoderManager<T>(this IServiceCollection services)
+            where T : class
+            => services.AddSingleton<T>();
+
+        public static IServiceCollection AddImageManager<T>(this IServiceCollection services)
+            where T : class
+            => services.AddSingleton<T>();
+    }
+}
+
+namespace FellowOakDicom.Imaging
+{
+    /// <summary>Stand-in: no image rendering lives here; the project renders through ImageSharp itself.</summary>
+    public sealed class ImageSharpImageManager
+    {
+    }
+}
+
+namespace FellowOakDicom.Imaging.NativeCodec
+{
+    /// <summary>Stand-in: no native codecs; encapsulated pixel data is refused by DicomPixelData.</summary>
+    public sealed class NativeTranscoderManager
+    {
+    }
+}
