@@ -41,7 +41,13 @@ public sealed class ServiceProcess : IAsyncDisposable
     }
 
     /// <summary>Starts the program with a watch folder HOME/watch; <paramref name="home"/> reuses an earlier HOME.</summary>
-    public static async Task<ServiceProcess> StartAsync(string? home = null, params string[] extraArgs)
+    public static Task<ServiceProcess> StartAsync(string? home = null, params string[] extraArgs)
+        => StartAsync(home, null, extraArgs);
+
+    public static async Task<ServiceProcess> StartAsync(
+        string? home,
+        IReadOnlyDictionary<string, string>? environment,
+        params string[] extraArgs)
     {
         home ??= Directory.CreateTempSubdirectory("ezdw-").FullName;
         Directory.CreateDirectory(Path.Combine(home, "watch"));
@@ -74,6 +80,10 @@ public sealed class ServiceProcess : IAsyncDisposable
         info.Environment.Remove("XDG_DATA_HOME");
         info.Environment.Remove("XDG_CONFIG_HOME");
         info.Environment["DOTNET_CLI_TELEMETRY_OPTOUT"] = "1";
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+        {
+            info.Environment[name] = value;
+        }
 
         var process = new Process { StartInfo = info };
         var service = new ServiceProcess(home, httpPort, udpPort, process);
