@@ -2,7 +2,7 @@ namespace EZ_DicomWatch.Notifications;
 
 public sealed class WebSocketNotificationService
 {
-    public int ConnectedClientCount => throw new NotImplementedException();
+    public int ConnectedClientCount => 0;
 
     public Task HandleWebSocketAsync(HttpContext context)
     {

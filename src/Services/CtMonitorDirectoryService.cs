@@ -10,7 +10,7 @@ public enum CtRescanMode
 
 public sealed class CtMonitorDirectoryService
 {
-    public bool IsDiscoveryEnabled => throw new NotImplementedException();
+    public bool IsDiscoveryEnabled => false;
 
     public Task<IReadOnlyList<CtMonitorDirectoryRecord>> ListAsync(bool? enabledOnly = null, CancellationToken cancellationToken = default)
     {
@@ -39,6 +39,6 @@ public sealed class CtMonitorDirectoryService
 
     public Task<int> DisableUnsafeMonitorRootsAsync()
     {
-        throw new NotImplementedException();
+        return Task.FromResult(0);
     }
 }

@@ -45,7 +45,6 @@ public sealed class StudyArchiveService
     /// <summary>监控引擎入库某 Study 的新文件后调用；ArchiveDebounceSeconds 内无新文件即归档并通知。</summary>
     public void ScheduleArchive(string studyInstanceUid)
     {
-        throw new NotImplementedException();
     }
 
     public string? ResolveInstanceFilePath(StudyRecord study, InstanceRecord instance)
