@@ -1,6 +1,11 @@
 // Stand-in for fo-dicom 5 (FellowOakDicom), which no package registry here serves.
-// API SKELETON: the signatures below are the contract; bodies are being written.
+// Public names and signatures are fo-dicom 5's and are a fixed contract; the bodies are this project's own,
+// written from DICOM PS3.5/PS3.10 (the file reader is DicomReader.cs).
 using System.Collections;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace FellowOakDicom
 {
@@ -15,6 +20,7 @@ namespace FellowOakDicom
     public class DicomFileException : Exception
     {
         public DicomFileException(string message) : base(message) { }
+        internal DicomFileException(string message, Exception inner) : base(message, inner) { }
     }
 
     public sealed class DicomFile
@@ -22,13 +28,16 @@ namespace FellowOakDicom
         public DicomFileMetaInformation FileMetaInfo { get; } = new();
         public DicomDataset Dataset { get; } = new();
 
-        public static DicomFile Open(string fileName) => throw new NotImplementedException();
-        public static DicomFile Open(string fileName, FileReadOption readOption) => throw new NotImplementedException();
+        public static DicomFile Open(string fileName) => Open(fileName, FileReadOption.Default);
+        public static DicomFile Open(string fileName, FileReadOption readOption) => DicomReader.Read(fileName, readOption);
     }
 
     public sealed class DicomFileMetaInformation
     {
         public DicomTransferSyntax TransferSyntax { get; internal set; } = DicomTransferSyntax.ImplicitVRLittleEndian;
+
+        // The group 0002 elements as read (fo-dicom exposes them as a dataset; here they stay internal).
+        internal DicomDataset Elements { get; } = new();
     }
 
     public sealed class DicomTransferSyntax
@@ -75,9 +84,118 @@ namespace FellowOakDicom
 
     public class DicomElement : DicomItem
     {
+        // Binary VRs and the type of one value; every other VR is text. UN is read as text unless bytes are asked for.
+        private static readonly Dictionary<string, Type> BinaryVrs = new()
+        {
+            ["OB"] = typeof(byte), ["UN"] = typeof(byte), ["US"] = typeof(ushort), ["OW"] = typeof(ushort), ["SS"] = typeof(short),
+            ["UL"] = typeof(uint), ["OL"] = typeof(uint), ["AT"] = typeof(uint), ["SL"] = typeof(int), ["FL"] = typeof(float),
+            ["OF"] = typeof(float), ["FD"] = typeof(double), ["OD"] = typeof(double), ["SV"] = typeof(long), ["UV"] = typeof(ulong),
+            ["OV"] = typeof(ulong)
+        };
+        private static readonly HashSet<string> MultiValuedBinaryVrs = ["US", "SS", "UL", "SL", "FL", "FD", "AT", "SV", "UV"];
+        private static readonly HashSet<string> SingleValuedTextVrs = ["LT", "ST", "UR", "UT"];
+        private static readonly Regex Iso2022Escape = new(@"\u001B[\u0020-\u002F]*[\u0030-\u007E]");
+
         public DicomElement(DicomTag tag, DicomVR vr, byte[] data) : base(tag, vr) => Buffer = new MemoryByteBuffer(data);
         public IO.Buffer.IByteBuffer Buffer { get; }
-        public int Count => throw new NotImplementedException();
+
+        public int Count
+        {
+            get
+            {
+                string vr = ValueRepresentation.Code;
+                var data = Buffer.Data;
+                if (BinaryVrs.TryGetValue(vr, out var type))
+                {
+                    return MultiValuedBinaryVrs.Contains(vr) ? data.Length / Marshal.SizeOf(type) : data.Length > 0 ? 1 : 0;
+                }
+                string text = Encoding.Latin1.GetString(data).TrimEnd(' ', '\0');
+                return text.Trim(' ', '\0').Length == 0 ? 0 : SingleValuedTextVrs.Contains(vr) ? 1 : text.Count(c => c == '\\') + 1;
+            }
+        }
+
+        private bool IsBinary => BinaryVrs.ContainsKey(ValueRepresentation.Code) && ValueRepresentation.Code != "UN";
+
+        internal string GetString(Encoding encoding) =>
+            IsBinary || ValueRepresentation.Code is "DS" or "IS" or "UI"
+                ? string.Join("\\", GetStrings(encoding))
+                : Decode(encoding).TrimEnd(' ', '\0');
+
+        internal string[] GetStrings(Encoding encoding)
+        {
+            string vr = ValueRepresentation.Code;
+            var data = Buffer.Data;
+            if (vr == "AT")
+            {
+                var words = MemoryMarshal.Cast<byte, ushort>(data).ToArray();
+                return Enumerable.Range(0, words.Length / 2).Select(i => new DicomTag(words[2 * i], words[2 * i + 1]).ToString()).ToArray();
+            }
+            if (IsBinary)
+            {
+                return Reinterpret(data, BinaryVrs[vr]).Cast<object>().Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)!).ToArray();
+            }
+            string text = Decode(encoding);
+            if (text.Trim(' ', '\0').Length == 0)
+            {
+                return [];
+            }
+            return SingleValuedTextVrs.Contains(vr)
+                ? [text.TrimEnd(' ', '\0')]
+                : text.Split('\\').Select(v => vr is "DS" or "IS" or "UI" ? v.Trim(' ', '\0') : v.TrimEnd(' ', '\0')).ToArray();
+        }
+
+        internal T[] GetValues<T>(Encoding encoding)
+        {
+            var target = typeof(T);
+            string vr = ValueRepresentation.Code;
+            if (target == typeof(string) || vr == "AT" || !BinaryVrs.TryGetValue(vr, out var native)
+                || (vr == "UN" && target != typeof(byte) && target != typeof(sbyte)))
+            {
+                return GetStrings(encoding).Select(ConvertValue<T>).ToArray();
+            }
+            // Same-size integers are reinterpreted (OW as short); bytes of bulk data (OW in implicit VR) are handed over raw.
+            bool sameSizeIntegers = IsInteger(native) && IsInteger(target) && !target.IsEnum && Marshal.SizeOf(native) == Marshal.SizeOf(target);
+            bool rawBytes = vr[0] == 'O' && (target == typeof(byte) || target == typeof(sbyte));
+            return native == target || sameSizeIntegers || rawBytes
+                ? (T[])Reinterpret(Buffer.Data, target)
+                : Reinterpret(Buffer.Data, native).Cast<object>().Select(ConvertValue<T>).ToArray();
+        }
+
+        private string Decode(Encoding encoding)
+        {
+            string text = encoding.GetString(Buffer.Data);
+            return text.Contains('\u001B') ? Iso2022Escape.Replace(text, string.Empty) : text;
+        }
+
+        private static bool IsInteger(Type type) => Type.GetTypeCode(type) is >= TypeCode.SByte and <= TypeCode.UInt64;
+
+        private static Array Reinterpret(byte[] data, Type type)
+        {
+            int size = Marshal.SizeOf(type);
+            var values = Array.CreateInstance(type, data.Length / size);
+            System.Buffer.BlockCopy(data, 0, values, 0, values.Length * size);
+            return values;
+        }
+
+        private static T ConvertValue<T>(object value)
+        {
+            var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            var code = Type.GetTypeCode(target);
+            if (value is string text && code is >= TypeCode.SByte and <= TypeCode.Decimal)
+            {
+                text = text.Trim(' ', '\0');
+                value = code is TypeCode.Single or TypeCode.Double
+                    ? double.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture)
+                    : decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+            }
+            if (target.IsEnum)
+            {
+                return (T)Enum.ToObject(target, Convert.ChangeType(value, Enum.GetUnderlyingType(target), CultureInfo.InvariantCulture));
+            }
+            return target == typeof(string)
+                ? (T)(object)Convert.ToString(value, CultureInfo.InvariantCulture)!
+                : (T)Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+        }
     }
 
     public sealed class DicomSequence : DicomItem, IEnumerable<DicomDataset>
@@ -90,18 +208,88 @@ namespace FellowOakDicom
 
     public sealed class DicomDataset : IEnumerable<DicomItem>
     {
+        private static readonly Encoding Gb18030 = CodePagesEncodingProvider.Instance.GetEncoding(54936)!;
+        private readonly SortedDictionary<DicomTag, DicomItem> _items = new();
+
         public DicomTransferSyntax InternalTransferSyntax { get; internal set; } = DicomTransferSyntax.ExplicitVRLittleEndian;
 
-        public bool Contains(DicomTag tag) => throw new NotImplementedException();
-        public string GetString(DicomTag tag) => throw new NotImplementedException();
-        public bool TryGetString(DicomTag tag, out string value) => throw new NotImplementedException();
-        public T[] GetValues<T>(DicomTag tag) => throw new NotImplementedException();
-        public T GetSingleValue<T>(DicomTag tag) => throw new NotImplementedException();
-        public T GetSingleValueOrDefault<T>(DicomTag tag, T defaultValue) => throw new NotImplementedException();
-        public T GetValueOrDefault<T>(DicomTag tag, int index, T defaultValue) => throw new NotImplementedException();
-        public DicomSequence? GetSequence(DicomTag tag) => throw new NotImplementedException();
-        public IEnumerator<DicomItem> GetEnumerator() => throw new NotImplementedException();
+        // The enclosing dataset of a sequence item, whose Specific Character Set the item inherits.
+        internal DicomDataset? Parent { get; init; }
+
+        // Tags seen in the file but not loaded (FileReadOption.SkipLargeTags).
+        internal HashSet<DicomTag> SkippedTags { get; } = new();
+
+        internal Encoding TextEncoding
+        {
+            get
+            {
+                if (!_items.TryGetValue(DicomTag.SpecificCharacterSet, out var item) || item is not DicomElement element)
+                {
+                    return Parent?.TextEncoding ?? Encoding.UTF8;
+                }
+                string charset = Encoding.ASCII.GetString(element.Buffer.Data).ToUpperInvariant();
+                return charset.Contains("GB18030") || charset.Contains("GBK") || charset.Contains("IR 58") ? Gb18030
+                    : charset.Contains("IR 100") ? Encoding.Latin1
+                    : Encoding.UTF8;
+            }
+        }
+
+        public bool Contains(DicomTag tag) => _items.ContainsKey(tag);
+        public string GetString(DicomTag tag) => GetElement(tag).GetString(TextEncoding);
+
+        public bool TryGetString(DicomTag tag, out string value)
+        {
+            bool found = _items.TryGetValue(tag, out var item) && item is DicomElement;
+            value = found ? ((DicomElement)item!).GetString(TextEncoding) : string.Empty;
+            return found;
+        }
+
+        public T[] GetValues<T>(DicomTag tag) => GetElement(tag).GetValues<T>(TextEncoding);
+
+        public T GetSingleValue<T>(DicomTag tag)
+        {
+            var values = GetValues<T>(tag);
+            return values.Length > 0 ? values[0] : throw new InvalidOperationException($"DICOM tag {Describe(tag)} has no value.");
+        }
+
+        public T GetSingleValueOrDefault<T>(DicomTag tag, T defaultValue) => GetValueOrDefault(tag, 0, defaultValue);
+
+        public T GetValueOrDefault<T>(DicomTag tag, int index, T defaultValue)
+        {
+            if (!_items.ContainsKey(tag) || index < 0)
+            {
+                return defaultValue;
+            }
+            try
+            {
+                var values = GetValues<T>(tag);
+                return index < values.Length ? values[index] : defaultValue;
+            }
+            catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException or InvalidOperationException or ArgumentException)
+            {
+                return defaultValue;
+            }
+        }
+
+        public DicomSequence? GetSequence(DicomTag tag) => _items.TryGetValue(tag, out var item) ? item as DicomSequence : null;
+        public IEnumerator<DicomItem> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        internal void Add(DicomItem item) => _items[item.Tag] = item;
+        internal DicomItem? GetItem(DicomTag tag) => _items.GetValueOrDefault(tag);
+
+        private DicomElement GetElement(DicomTag tag)
+        {
+            if (!_items.TryGetValue(tag, out var item))
+            {
+                throw new KeyNotFoundException(SkippedTags.Contains(tag)
+                    ? $"DICOM tag {Describe(tag)} was skipped when the file was read (FileReadOption.SkipLargeTags)."
+                    : $"DICOM tag {Describe(tag)} not found in dataset.");
+            }
+            return item as DicomElement ?? throw new InvalidOperationException($"DICOM tag {Describe(tag)} is a sequence; use GetSequence.");
+        }
+
+        private static string Describe(DicomTag tag) => $"{tag} {tag.DictionaryEntry.Keyword}".TrimEnd();
     }
 
     internal sealed class MemoryByteBuffer : IO.Buffer.IByteBuffer
@@ -135,8 +323,62 @@ namespace FellowOakDicom.Imaging
         public PixelRepresentation PixelRepresentation { get; private set; }
         public PhotometricInterpretation PhotometricInterpretation { get; private set; } = PhotometricInterpretation.Monochrome2;
 
-        public static DicomPixelData Create(DicomDataset dataset, bool newPixelData = false) => throw new NotImplementedException();
-        public IO.Buffer.IByteBuffer GetFrame(int frame) => throw new NotImplementedException();
+        private DicomDataset? _dataset;
+
+        private DicomPixelData()
+        {
+        }
+
+        public static DicomPixelData Create(DicomDataset dataset, bool newPixelData = false)
+        {
+            var syntax = dataset.InternalTransferSyntax;
+            if (syntax.IsEncapsulated || dataset.GetItem(DicomTag.PixelData) is EncapsulatedPixelData)
+            {
+                throw new NotSupportedException(
+                    $"压缩像素数据（传输语法 {syntax.UID.UID}）无可用解码器 / no decoder for compressed pixel data (transfer syntax {syntax.UID.UID}).");
+            }
+            int bitsAllocated = dataset.GetSingleValueOrDefault(DicomTag.BitsAllocated, 0);
+            int bitsStored = dataset.GetSingleValueOrDefault(DicomTag.BitsStored, bitsAllocated);
+            return new DicomPixelData
+            {
+                _dataset = dataset,
+                Width = dataset.GetSingleValueOrDefault(DicomTag.Columns, 0),
+                Height = dataset.GetSingleValueOrDefault(DicomTag.Rows, 0),
+                NumberOfFrames = Math.Max(1, dataset.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1)),
+                BitsAllocated = bitsAllocated,
+                BitsStored = bitsStored,
+                HighBit = dataset.GetSingleValueOrDefault(DicomTag.HighBit, bitsStored - 1),
+                SamplesPerPixel = dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, 1),
+                PixelRepresentation = dataset.GetSingleValueOrDefault(DicomTag.PixelRepresentation, PixelRepresentation.Unsigned),
+                PhotometricInterpretation = PhotometricInterpretation.Parse(
+                    dataset.TryGetString(DicomTag.PhotometricInterpretation, out var pi) ? pi.Trim() : string.Empty)
+            };
+        }
+
+        public IO.Buffer.IByteBuffer GetFrame(int frame)
+        {
+            if (frame < 0 || frame >= NumberOfFrames)
+            {
+                throw new ArgumentOutOfRangeException(nameof(frame), frame, $"Frame index must be in [0, {NumberOfFrames}).");
+            }
+            var dataset = _dataset ?? throw new InvalidOperationException("This DicomPixelData was not created from a dataset.");
+            if (dataset.SkippedTags.Contains(DicomTag.PixelData))
+            {
+                throw new InvalidOperationException("PixelData was skipped when the file was read with FileReadOption.SkipLargeTags; open it with FileReadOption.Default to read pixels.");
+            }
+            if (dataset.GetItem(DicomTag.PixelData) is not DicomElement element)
+            {
+                throw new InvalidOperationException("The dataset has no PixelData (7FE0,0010).");
+            }
+            long frameSize = (long)Width * Height * SamplesPerPixel * BitsAllocated / 8;
+            var data = element.Buffer.Data;
+            if (frameSize <= 0 || (frame + 1) * frameSize > data.Length)
+            {
+                throw new InvalidOperationException(
+                    $"PixelData holds {data.Length} bytes; frame {frame} of {Width}x{Height}x{SamplesPerPixel} at {BitsAllocated} bits needs {frameSize} bytes from offset {frame * frameSize}.");
+            }
+            return frameSize == data.Length ? element.Buffer : new MemoryByteBuffer(data.AsSpan((int)(frame * frameSize), (int)frameSize).ToArray());
+        }
     }
 
     public enum PixelRepresentation : ushort
@@ -154,5 +396,14 @@ namespace FellowOakDicom.Imaging
         private PhotometricInterpretation(string value) => Value = value;
         public string Value { get; }
         public override string ToString() => Value;
+
+        // Other interpretations (YBR_FULL, PALETTE COLOR, ...) get an instance of their own, not a public field.
+        internal static PhotometricInterpretation Parse(string value) => value switch
+        {
+            "" or "MONOCHROME2" => Monochrome2,
+            "MONOCHROME1" => Monochrome1,
+            "RGB" => Rgb,
+            _ => new PhotometricInterpretation(value)
+        };
     }
 }

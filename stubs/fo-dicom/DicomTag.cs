@@ -1,5 +1,6 @@
 // Stand-in for fo-dicom 5 (FellowOakDicom), which no package registry here serves.
-// The tags the project names, with fo-dicom's keywords; any other tag read from a file is kept under its number.
+// The tags the project names, with fo-dicom's keywords and their VRs (used to read implicit VR files);
+// any other tag read from a file is kept under its number.
 namespace FellowOakDicom
 {
     public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
@@ -7,60 +8,68 @@ namespace FellowOakDicom
         // Declared before the tags: static fields initialise in text order.
         private static readonly Dictionary<uint, string> Keywords = new();
 
-        public static readonly DicomTag FileMetaInformationGroupLength = new(0x0002, 0x0000, "FileMetaInformationGroupLength");
-        public static readonly DicomTag MediaStorageSOPClassUID = new(0x0002, 0x0002, "MediaStorageSOPClassUID");
-        public static readonly DicomTag MediaStorageSOPInstanceUID = new(0x0002, 0x0003, "MediaStorageSOPInstanceUID");
-        public static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010, "TransferSyntaxUID");
-        public static readonly DicomTag SpecificCharacterSet = new(0x0008, 0x0005, "SpecificCharacterSet");
-        public static readonly DicomTag ImageType = new(0x0008, 0x0008, "ImageType");
-        public static readonly DicomTag SOPClassUID = new(0x0008, 0x0016, "SOPClassUID");
-        public static readonly DicomTag SOPInstanceUID = new(0x0008, 0x0018, "SOPInstanceUID");
-        public static readonly DicomTag StudyDate = new(0x0008, 0x0020, "StudyDate");
-        public static readonly DicomTag SeriesDate = new(0x0008, 0x0021, "SeriesDate");
-        public static readonly DicomTag ContentDate = new(0x0008, 0x0023, "ContentDate");
-        public static readonly DicomTag StudyTime = new(0x0008, 0x0030, "StudyTime");
-        public static readonly DicomTag AccessionNumber = new(0x0008, 0x0050, "AccessionNumber");
-        public static readonly DicomTag Modality = new(0x0008, 0x0060, "Modality");
-        public static readonly DicomTag Manufacturer = new(0x0008, 0x0070, "Manufacturer");
-        public static readonly DicomTag InstitutionName = new(0x0008, 0x0080, "InstitutionName");
-        public static readonly DicomTag ReferringPhysicianName = new(0x0008, 0x0090, "ReferringPhysicianName");
-        public static readonly DicomTag StudyDescription = new(0x0008, 0x1030, "StudyDescription");
-        public static readonly DicomTag SeriesDescription = new(0x0008, 0x103E, "SeriesDescription");
-        public static readonly DicomTag ManufacturerModelName = new(0x0008, 0x1090, "ManufacturerModelName");
-        public static readonly DicomTag PatientName = new(0x0010, 0x0010, "PatientName");
-        public static readonly DicomTag PatientID = new(0x0010, 0x0020, "PatientID");
-        public static readonly DicomTag PatientBirthDate = new(0x0010, 0x0030, "PatientBirthDate");
-        public static readonly DicomTag PatientSex = new(0x0010, 0x0040, "PatientSex");
-        public static readonly DicomTag PatientAge = new(0x0010, 0x1010, "PatientAge");
-        public static readonly DicomTag BodyPartExamined = new(0x0018, 0x0015, "BodyPartExamined");
-        public static readonly DicomTag SliceThickness = new(0x0018, 0x0050, "SliceThickness");
-        public static readonly DicomTag KVP = new(0x0018, 0x0060, "KVP");
-        public static readonly DicomTag SpacingBetweenSlices = new(0x0018, 0x0088, "SpacingBetweenSlices");
-        public static readonly DicomTag StudyInstanceUID = new(0x0020, 0x000D, "StudyInstanceUID");
-        public static readonly DicomTag SeriesInstanceUID = new(0x0020, 0x000E, "SeriesInstanceUID");
-        public static readonly DicomTag StudyID = new(0x0020, 0x0010, "StudyID");
-        public static readonly DicomTag SeriesNumber = new(0x0020, 0x0011, "SeriesNumber");
-        public static readonly DicomTag InstanceNumber = new(0x0020, 0x0013, "InstanceNumber");
-        public static readonly DicomTag ImagePositionPatient = new(0x0020, 0x0032, "ImagePositionPatient");
-        public static readonly DicomTag ImageOrientationPatient = new(0x0020, 0x0037, "ImageOrientationPatient");
-        public static readonly DicomTag FrameOfReferenceUID = new(0x0020, 0x0052, "FrameOfReferenceUID");
-        public static readonly DicomTag SliceLocation = new(0x0020, 0x1041, "SliceLocation");
-        public static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002, "SamplesPerPixel");
-        public static readonly DicomTag PhotometricInterpretation = new(0x0028, 0x0004, "PhotometricInterpretation");
-        public static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008, "NumberOfFrames");
-        public static readonly DicomTag Rows = new(0x0028, 0x0010, "Rows");
-        public static readonly DicomTag Columns = new(0x0028, 0x0011, "Columns");
-        public static readonly DicomTag PixelSpacing = new(0x0028, 0x0030, "PixelSpacing");
-        public static readonly DicomTag BitsAllocated = new(0x0028, 0x0100, "BitsAllocated");
-        public static readonly DicomTag BitsStored = new(0x0028, 0x0101, "BitsStored");
-        public static readonly DicomTag HighBit = new(0x0028, 0x0102, "HighBit");
-        public static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103, "PixelRepresentation");
-        public static readonly DicomTag WindowCenter = new(0x0028, 0x1050, "WindowCenter");
-        public static readonly DicomTag WindowWidth = new(0x0028, 0x1051, "WindowWidth");
-        public static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052, "RescaleIntercept");
-        public static readonly DicomTag RescaleSlope = new(0x0028, 0x1053, "RescaleSlope");
-        public static readonly DicomTag RescaleType = new(0x0028, 0x1054, "RescaleType");
-        public static readonly DicomTag PixelData = new(0x7FE0, 0x0010, "PixelData");
+        // VRs for implicit VR reading: the tags below add theirs; these are common sequences and their item tags.
+        private static readonly Dictionary<uint, string> Vrs = new()
+        {
+            [0x00081032] = "SQ", [0x00081110] = "SQ", [0x00081111] = "SQ", [0x00081115] = "SQ", [0x00081140] = "SQ",
+            [0x00081150] = "UI", [0x00081155] = "UI", [0x00082112] = "SQ", [0x00089215] = "SQ", [0x00400260] = "SQ",
+            [0x00400275] = "SQ", [0x52009229] = "SQ", [0x52009230] = "SQ"
+        };
+
+        public static readonly DicomTag FileMetaInformationGroupLength = new(0x0002, 0x0000, "FileMetaInformationGroupLength", "UL");
+        public static readonly DicomTag MediaStorageSOPClassUID = new(0x0002, 0x0002, "MediaStorageSOPClassUID", "UI");
+        public static readonly DicomTag MediaStorageSOPInstanceUID = new(0x0002, 0x0003, "MediaStorageSOPInstanceUID", "UI");
+        public static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010, "TransferSyntaxUID", "UI");
+        public static readonly DicomTag SpecificCharacterSet = new(0x0008, 0x0005, "SpecificCharacterSet", "CS");
+        public static readonly DicomTag ImageType = new(0x0008, 0x0008, "ImageType", "CS");
+        public static readonly DicomTag SOPClassUID = new(0x0008, 0x0016, "SOPClassUID", "UI");
+        public static readonly DicomTag SOPInstanceUID = new(0x0008, 0x0018, "SOPInstanceUID", "UI");
+        public static readonly DicomTag StudyDate = new(0x0008, 0x0020, "StudyDate", "DA");
+        public static readonly DicomTag SeriesDate = new(0x0008, 0x0021, "SeriesDate", "DA");
+        public static readonly DicomTag ContentDate = new(0x0008, 0x0023, "ContentDate", "DA");
+        public static readonly DicomTag StudyTime = new(0x0008, 0x0030, "StudyTime", "TM");
+        public static readonly DicomTag AccessionNumber = new(0x0008, 0x0050, "AccessionNumber", "SH");
+        public static readonly DicomTag Modality = new(0x0008, 0x0060, "Modality", "CS");
+        public static readonly DicomTag Manufacturer = new(0x0008, 0x0070, "Manufacturer", "LO");
+        public static readonly DicomTag InstitutionName = new(0x0008, 0x0080, "InstitutionName", "LO");
+        public static readonly DicomTag ReferringPhysicianName = new(0x0008, 0x0090, "ReferringPhysicianName", "PN");
+        public static readonly DicomTag StudyDescription = new(0x0008, 0x1030, "StudyDescription", "LO");
+        public static readonly DicomTag SeriesDescription = new(0x0008, 0x103E, "SeriesDescription", "LO");
+        public static readonly DicomTag ManufacturerModelName = new(0x0008, 0x1090, "ManufacturerModelName", "LO");
+        public static readonly DicomTag PatientName = new(0x0010, 0x0010, "PatientName", "PN");
+        public static readonly DicomTag PatientID = new(0x0010, 0x0020, "PatientID", "LO");
+        public static readonly DicomTag PatientBirthDate = new(0x0010, 0x0030, "PatientBirthDate", "DA");
+        public static readonly DicomTag PatientSex = new(0x0010, 0x0040, "PatientSex", "CS");
+        public static readonly DicomTag PatientAge = new(0x0010, 0x1010, "PatientAge", "AS");
+        public static readonly DicomTag BodyPartExamined = new(0x0018, 0x0015, "BodyPartExamined", "CS");
+        public static readonly DicomTag SliceThickness = new(0x0018, 0x0050, "SliceThickness", "DS");
+        public static readonly DicomTag KVP = new(0x0018, 0x0060, "KVP", "DS");
+        public static readonly DicomTag SpacingBetweenSlices = new(0x0018, 0x0088, "SpacingBetweenSlices", "DS");
+        public static readonly DicomTag StudyInstanceUID = new(0x0020, 0x000D, "StudyInstanceUID", "UI");
+        public static readonly DicomTag SeriesInstanceUID = new(0x0020, 0x000E, "SeriesInstanceUID", "UI");
+        public static readonly DicomTag StudyID = new(0x0020, 0x0010, "StudyID", "SH");
+        public static readonly DicomTag SeriesNumber = new(0x0020, 0x0011, "SeriesNumber", "IS");
+        public static readonly DicomTag InstanceNumber = new(0x0020, 0x0013, "InstanceNumber", "IS");
+        public static readonly DicomTag ImagePositionPatient = new(0x0020, 0x0032, "ImagePositionPatient", "DS");
+        public static readonly DicomTag ImageOrientationPatient = new(0x0020, 0x0037, "ImageOrientationPatient", "DS");
+        public static readonly DicomTag FrameOfReferenceUID = new(0x0020, 0x0052, "FrameOfReferenceUID", "UI");
+        public static readonly DicomTag SliceLocation = new(0x0020, 0x1041, "SliceLocation", "DS");
+        public static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002, "SamplesPerPixel", "US");
+        public static readonly DicomTag PhotometricInterpretation = new(0x0028, 0x0004, "PhotometricInterpretation", "CS");
+        public static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008, "NumberOfFrames", "IS");
+        public static readonly DicomTag Rows = new(0x0028, 0x0010, "Rows", "US");
+        public static readonly DicomTag Columns = new(0x0028, 0x0011, "Columns", "US");
+        public static readonly DicomTag PixelSpacing = new(0x0028, 0x0030, "PixelSpacing", "DS");
+        public static readonly DicomTag BitsAllocated = new(0x0028, 0x0100, "BitsAllocated", "US");
+        public static readonly DicomTag BitsStored = new(0x0028, 0x0101, "BitsStored", "US");
+        public static readonly DicomTag HighBit = new(0x0028, 0x0102, "HighBit", "US");
+        public static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103, "PixelRepresentation", "US");
+        public static readonly DicomTag WindowCenter = new(0x0028, 0x1050, "WindowCenter", "DS");
+        public static readonly DicomTag WindowWidth = new(0x0028, 0x1051, "WindowWidth", "DS");
+        public static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052, "RescaleIntercept", "DS");
+        public static readonly DicomTag RescaleSlope = new(0x0028, 0x1053, "RescaleSlope", "DS");
+        public static readonly DicomTag RescaleType = new(0x0028, 0x1054, "RescaleType", "LO");
+        public static readonly DicomTag PixelData = new(0x7FE0, 0x0010, "PixelData", "OW");
 
         public DicomTag(ushort group, ushort element)
         {
@@ -68,9 +77,10 @@ namespace FellowOakDicom
             Element = element;
         }
 
-        private DicomTag(ushort group, ushort element, string keyword) : this(group, element)
+        private DicomTag(ushort group, ushort element, string keyword, string vr) : this(group, element)
         {
             Keywords[((uint)group << 16) | element] = keyword;
+            Vrs[((uint)group << 16) | element] = vr;
         }
 
         public ushort Group { get; }
@@ -78,6 +88,12 @@ namespace FellowOakDicom
 
         public DicomDictionaryEntry DictionaryEntry =>
             new(Keywords.TryGetValue(((uint)Group << 16) | Element, out var keyword) ? keyword : string.Empty);
+
+        /// <summary>The VR an implicit VR file implies: group lengths UL, private creators LO, unknown tags UN.</summary>
+        internal static string ImplicitVr(ushort group, ushort element) =>
+            element == 0 ? "UL"
+            : Vrs.TryGetValue(((uint)group << 16) | element, out var vr) ? vr
+            : (group & 1) == 1 && element is >= 0x10 and <= 0xFF ? "LO" : "UN";
 
         public bool Equals(DicomTag? other) => other is not null && other.Group == Group && other.Element == Element;
         public override bool Equals(object? obj) => Equals(obj as DicomTag);
