@@ -22,11 +22,6 @@ public static class DicomPixelReader
 
         var count = pixelData.Width * pixelData.Height;
         var frame = pixelData.GetFrame(0).Data;
-        if (frame.Length < count * bytesPerSample)
-        {
-            throw new InvalidOperationException(
-                $"像素数据长度不足: 期望 {count * bytesPerSample} 字节，实际 {frame.Length} 字节（压缩传输语法无法直接读取）。");
-        }
 
         var bitsStored = pixelData.BitsStored > 0 ? pixelData.BitsStored : pixelData.BitsAllocated;
         var mask = (1 << bitsStored) - 1;
