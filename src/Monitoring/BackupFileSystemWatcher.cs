@@ -28,9 +28,9 @@ public sealed class BackupFileSystemWatcher : IDisposable
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite,
                     InternalBufferSize = 64 * 1024
                 };
-                watcher.Created += OnChanged;
+                watcher.Created += OnArrived;
                 watcher.Changed += OnChanged;
-                watcher.Renamed += (_, e) => Raise(e.FullPath);
+                watcher.Renamed += OnArrived;
                 watcher.EnableRaisingEvents = true;
                 _watchers.Add(watcher);
             }
@@ -46,6 +46,27 @@ public sealed class BackupFileSystemWatcher : IDisposable
     }
 
     private void OnChanged(object sender, FileSystemEventArgs e) => Raise(e.FullPath);
+
+    // 整个目录被拷入/移入时只有目录事件：逐个上报其中已有的文件
+    private void OnArrived(object sender, FileSystemEventArgs e)
+    {
+        if (!Directory.Exists(e.FullPath))
+        {
+            Raise(e.FullPath);
+            return;
+        }
+
+        try
+        {
+            foreach (var file in Directory.EnumerateFiles(e.FullPath, "*", SearchOption.AllDirectories))
+            {
+                Raise(file);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
 
     private void Raise(string fullPath)
     {
