@@ -2,8 +2,13 @@ namespace EZ_DicomWatch.Tray;
 
 public static class LocalizationManager
 {
+    private static readonly Dictionary<string, string> Texts = new(StringComparer.Ordinal)
+    {
+        ["Splash.Pause"] = "暂停"
+    };
+
     public static string Get(string key)
     {
-        throw new NotImplementedException();
+        return Texts.TryGetValue(key, out var text) ? text : key;
     }
 }
