@@ -44,6 +44,13 @@ public sealed class TrayApplicationContext : ApplicationContext
         menu.Items.Add("目录设置...", null, (_, _) => OpenSettings());
         menu.Items.Add("影像清单...", null, (_, _) => OpenImageList());
         menu.Items.Add("-");
+        menu.Items.Add("打开拍片目录", null, (_, _) => OpenWatchDirectories());
+        menu.Items.Add("打开归档目录", null, (_, _) => OpenArchiveDirectory());
+        menu.Items.Add("打开照片目录", null, (_, _) => OpenPhotoExportDirectory());
+        menu.Items.Add("打开程序目录", null, (_, _) => OpenAppDataDirectory());
+        menu.Items.Add("-");
+        menu.Items.Add("清空清单，重新开始…", null, (_, _) => ResetAllData());
+        menu.Items.Add("-");
         menu.Items.Add("退出", null, (_, _) => ExitApplication());
 
         _notifyIcon.ContextMenuStrip = menu;
