@@ -34,6 +34,8 @@ public sealed class StudyImageListWindow : Window
         FontFamily = new FontFamily("Microsoft YaHei UI");
         FontSize = 13;
         UiScreenFit.ApplyToWpfWindow(this, 980, 640);
+        // 由 WinForms 托盘消息循环非模态打开：键盘输入需转交 WPF
+        System.Windows.Forms.Integration.ElementHost.EnableModelessKeyboardInterop(this);
 
         _categoryBox = new ComboBox { Width = 120, Margin = new Thickness(6, 0, 16, 0) };
         _categoryBox.Items.Add(new ComboBoxItem { Content = "全部", Tag = MediaCategories.All });
