@@ -20,7 +20,7 @@ public sealed class DicomMetadataExtractor
         Encoder = JavaScriptEncoder.Create(UnicodeRanges.All)
     };
 
-    /// <summary>读取文件头（跳过大标签）；非 DICOM 或缺少 Study/Series/SOP UID 时返回 null。</summary>
+    /// <summary>读取文件头（跳过大标签）；非 DICOM 或缺少 Study/Series/SOP UID 时返回 null，读文件失败（占用/写入中）时抛出。</summary>
     public Task<DicomMetadata?> ExtractAsync(string filePath, CancellationToken cancellationToken = default)
     {
         return Task.Run(() => Extract(filePath), cancellationToken);
@@ -33,7 +33,7 @@ public sealed class DicomMetadataExtractor
         {
             ds = DicomFile.Open(filePath, FileReadOption.SkipLargeTags).Dataset;
         }
-        catch (DicomFileException)
+        catch (DicomFileException ex) when (ex.InnerException is not IOException)
         {
             return null;
         }

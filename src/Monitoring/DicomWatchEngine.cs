@@ -271,9 +271,10 @@ public sealed class DicomWatchEngine : BackgroundService
                 {
                     continue;
                 }
-                else if (IsStillBeingWritten(filePath, fileSize, lastModifiedUtc))
+                else if (errors[i] is IOException || errors[i]?.InnerException is IOException
+                         || IsStillBeingWritten(filePath, fileSize, lastModifiedUtc))
                 {
-                    _logger.LogDebug("文件仍在写入，稍后重试: {FilePath}", filePath);
+                    _logger.LogDebug("文件仍在写入或被占用，稍后重试: {FilePath}", filePath);
                     _stabilityChecker.NotifyChanged(filePath);
                 }
                 else if (errors[i] == null)

@@ -77,7 +77,7 @@ public sealed class DicomWatchFileInspector
 
         if (ds == null)
         {
-            return error is DicomFileException
+            return error is DicomFileException { InnerException: not IOException }
                 ? Result(WatchFileReadiness.NotDicom, $"不是有效的 DICOM 文件：{error.Message}")
                 : Result(WatchFileReadiness.Unreadable, $"无法读取文件：{error?.Message}");
         }
