@@ -16,16 +16,16 @@ public sealed class CtDirectoryTests
         var ctFolder = Path.Combine(home, "CBCT");
         for (var i = 0; i < 3; i++)
         {
-            WriteDicomFile(Path.Combine(ctFolder, "P001", "S1", $"{i}.dcm"));
+            TestDicom.Write(Path.Combine(ctFolder, "P001", "S1", $"{i}.dcm"), new ImageSpec { InstanceNumber = i + 1 });
         }
 
         // 临时目录、隐藏目录不作为监控来源
-        WriteDicomFile(Path.Combine(home, "Temp", "P", "a.dcm"));
-        WriteDicomFile(Path.Combine(home, ".cache", "P", "a.dcm"));
+        TestDicom.Write(Path.Combine(home, "Temp", "P", "a.dcm"), new ImageSpec());
+        TestDicom.Write(Path.Combine(home, ".cache", "P", "a.dcm"), new ImageSpec());
         await using var service = await ServiceProcess.StartAsync(home);
         // 本程序自己的数据目录也不作为监控来源
         var dataDirectory = Path.GetDirectoryName(Directory.GetFiles(home, "user-settings.json", SearchOption.AllDirectories).Single())!;
-        WriteDicomFile(Path.Combine(dataDirectory, "probe", "a.dcm"));
+        TestDicom.Write(Path.Combine(dataDirectory, "probe", "a.dcm"), new ImageSpec());
 
         var stopwatch = Stopwatch.StartNew();
         using var rescan = await service.Http.PostAsync("/api/ct-directories/rescan", null);
@@ -42,6 +42,14 @@ public sealed class CtDirectoryTests
         Assert.Equal(3, directory.GetProperty("lastDcmCount").GetInt32());
         Assert.True(directory.GetProperty("enabled").GetBoolean());
         Assert.Contains(ctFolder, await EffectiveAsync(service));
+
+        // 之后拷入监控目录的文件被入库
+        var studyUid = TestDicom.NewUid();
+        var incoming = TestDicom.Write(Path.Combine(home, "incoming.dcm"), new ImageSpec { StudyInstanceUid = studyUid });
+        Directory.CreateDirectory(Path.Combine(ctFolder, "P002"));
+        File.Move(incoming, Path.Combine(ctFolder, "P002", "1.dcm"));
+        Assert.True(await ServiceProcess.EventuallyAsync(
+            async () => (await service.Http.GetAsync($"/api/studies/{studyUid}")).IsSuccessStatusCode, TimeSpan.FromSeconds(30)));
 
         var id = directory.GetProperty("id").GetInt64();
         using (var disable = await service.Http.PostAsync($"/api/ct-directories/{id}/disable", null))
@@ -65,7 +73,7 @@ public sealed class CtDirectoryTests
     {
         var home = Directory.CreateTempSubdirectory("ezdw-").FullName;
         var imageFolder = Path.Combine(home, "RomexisImages");
-        WriteDicomFile(Path.Combine(imageFolder, "a.dcm"));
+        TestDicom.Write(Path.Combine(imageFolder, "a.dcm"), new ImageSpec());
         var programData = Path.Combine(home, "ProgramData");
         var configFile = Path.Combine(programData, "Planmeca", "Romexis", "romexis.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(configFile)!);
@@ -118,12 +126,6 @@ public sealed class CtDirectoryTests
         Assert.False(enabled["/"]);
         Assert.False(enabled["/Users"]);
         Assert.True(enabled[safe]);
-    }
-
-    private static void WriteDicomFile(string path)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, new byte[132]);
     }
 
     private static async Task<JsonElement> GetJsonAsync(ServiceProcess service, string url)
