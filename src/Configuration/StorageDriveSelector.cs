@@ -58,7 +58,7 @@ public static class StorageDriveSelector
             return Path.Combine(drive!.RootDirectory.FullName.TrimEnd('\\', '/'), ProductFolderName);
         }
 
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductFolderName);
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), ProductFolderName);
     }
 
     public static string GetPreferredArchiveDirectory()
@@ -78,7 +78,7 @@ public static class StorageDriveSelector
 
     public static string GetLegacyLocalAppDataDirectory()
     {
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ProductFolderName);
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), ProductFolderName);
     }
 
     public static bool IsOnSystemDrive(string? path)

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using EZ_DicomWatch.Tests.Support;
 using Microsoft.Data.Sqlite;
 
@@ -100,12 +99,6 @@ public sealed class CtDirectoryTests
         await using (await ServiceProcess.StartAsync(home))
         {
         }
-
-        // 用户设置记住了第一次的端口；清掉，重启时用新分配的端口
-        var settingsFile = Directory.GetFiles(home, "user-settings.json", SearchOption.AllDirectories).Single();
-        var settings = JsonNode.Parse(File.ReadAllText(settingsFile))!;
-        settings["httpPort"] = 0;
-        File.WriteAllText(settingsFile, settings.ToJsonString());
 
         var database = Directory.GetFiles(home, "ez_dicomwatch.db", SearchOption.AllDirectories).Single();
         await using (var connection = new SqliteConnection($"Data Source={database};Pooling=False"))

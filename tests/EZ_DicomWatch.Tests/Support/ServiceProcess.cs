@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace EZ_DicomWatch.Tests.Support;
 
@@ -53,6 +54,14 @@ public sealed class ServiceProcess : IAsyncDisposable
         Directory.CreateDirectory(Path.Combine(home, "watch"));
         var httpPort = FreePort(SocketType.Stream, ProtocolType.Tcp);
         var udpPort = FreePort(SocketType.Dgram, ProtocolType.Udp);
+        var settingsFile = Path.Combine(home, ".local", "share", "DALRALIA-DicomWatch", "user-settings.json");
+        if (File.Exists(settingsFile))
+        {
+            // 重启：user-settings.json 里的端口优先于命令行，改成这次的空闲端口
+            var settings = JsonNode.Parse(File.ReadAllText(settingsFile))!;
+            settings["httpPort"] = httpPort;
+            File.WriteAllText(settingsFile, settings.ToJsonString());
+        }
 
         var info = new ProcessStartInfo("dotnet")
         {
