@@ -8,10 +8,12 @@ public sealed class WebSocketNotificationService
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly ConcurrentDictionary<Guid, Client> _clients = new();
+    private readonly IHostApplicationLifetime _lifetime;
     private readonly ILogger<WebSocketNotificationService> _logger;
 
-    public WebSocketNotificationService(ILogger<WebSocketNotificationService> logger)
+    public WebSocketNotificationService(IHostApplicationLifetime lifetime, ILogger<WebSocketNotificationService> logger)
     {
+        _lifetime = lifetime;
         _logger = logger;
     }
 
@@ -33,11 +35,12 @@ public sealed class WebSocketNotificationService
 
         try
         {
-            // 客户端只接收通知；读取循环用于感知关闭
+            // 客户端只接收通知；读取循环用于感知关闭，服务停止时结束连接
+            using var stopping = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, _lifetime.ApplicationStopping);
             var buffer = new byte[1024];
             while (socket.State == WebSocketState.Open)
             {
-                var result = await socket.ReceiveAsync(buffer, context.RequestAborted).ConfigureAwait(false);
+                var result = await socket.ReceiveAsync(buffer, stopping.Token).ConfigureAwait(false);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     await client.CloseAsync().ConfigureAwait(false);
