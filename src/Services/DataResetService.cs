@@ -1,6 +1,7 @@
 using System.IO;
 using EZ_DicomWatch.Configuration;
 using EZ_DicomWatch.Data;
+using EZ_DicomWatch.Data.Models;
 using EZ_DicomWatch.Monitoring;
 
 namespace EZ_DicomWatch.Services;
@@ -12,6 +13,7 @@ public sealed class DataResetService
     private readonly WatchEngineResetCoordinator _resetCoordinator;
     private readonly WatchFileProcessingCoordinator _processingCoordinator;
     private readonly WatchIngestGate _ingestGate;
+    private readonly VolumeCacheService _volumeCache;
     private readonly ILogger<DataResetService> _logger;
 
     public DataResetService(
@@ -20,6 +22,7 @@ public sealed class DataResetService
         WatchEngineResetCoordinator resetCoordinator,
         WatchFileProcessingCoordinator processingCoordinator,
         WatchIngestGate ingestGate,
+        VolumeCacheService volumeCache,
         ILogger<DataResetService> logger)
     {
         _database = database;
@@ -27,6 +30,7 @@ public sealed class DataResetService
         _resetCoordinator = resetCoordinator;
         _processingCoordinator = processingCoordinator;
         _ingestGate = ingestGate;
+        _volumeCache = volumeCache;
         _logger = logger;
     }
 
@@ -35,9 +39,10 @@ public sealed class DataResetService
     {
         using var _ = await _resetCoordinator.BeginResetAsync(cancellationToken).ConfigureAwait(false);
         var archiveDirectory = _settingsService.ResolveArchiveDirectory();
-        var deletedRows = await _database.ClearAllDataAsync(cancellationToken).ConfigureAwait(false);
         var deletedArchiveFiles = DeleteAllFiles(archiveDirectory);
         var deletedPhotoFiles = DeleteAllFiles(_settingsService.ResolvePhotoExportDirectory());
+        await InvalidateVolumeCachesAsync(cancellationToken).ConfigureAwait(false);
+        var deletedRows = await _database.ClearAllDataAsync(cancellationToken).ConfigureAwait(false);
         _processingCoordinator.ClearStudyNotifications();
         _ingestGate.ResetAfterClear();
 
@@ -53,6 +58,25 @@ public sealed class DataResetService
             DeletedArchiveFiles = deletedArchiveFiles,
             DeletedPhotoFiles = deletedPhotoFiles
         };
+    }
+
+    /// <summary>体数据内存缓存随 Study 一起清掉，否则同一 Study 再次入库时不会重新写出归档体数据。</summary>
+    private async Task InvalidateVolumeCachesAsync(CancellationToken cancellationToken)
+    {
+        const int pageSize = 100;
+        for (var page = 1; ; page++)
+        {
+            var studies = await _database.QueryStudiesAsync(new StudyQueryFilter { Page = page, PageSize = pageSize }, cancellationToken).ConfigureAwait(false);
+            foreach (var study in studies.Items)
+            {
+                _volumeCache.InvalidateStudyCache(study.StudyInstanceUid);
+            }
+
+            if (page * pageSize >= studies.TotalCount)
+            {
+                return;
+            }
+        }
     }
 
     private int DeleteAllFiles(string root)

@@ -47,10 +47,7 @@ public sealed class ArchiveTests
         var spec = new ImageSpec();
         var source = Directory.CreateTempSubdirectory("ezdw-src-").FullName;
         var files = TestDicom.WriteSeries(source, spec, 4);
-        foreach (var file in files)
-        {
-            File.Copy(file, Path.Combine(service.WatchDirectory, Path.GetFileName(file)));
-        }
+        CopyInto(service, files, "ct");
 
         var expected = files.Select(f => Sha256(File.ReadAllBytes(f))).Order().ToList();
         Assert.True(await ServiceProcess.EventuallyAsync(
@@ -88,13 +85,14 @@ public sealed class ArchiveTests
     }
 
     [Fact]
-    public async Task ResetWithTheTokenEmptiesStudiesAndArchiveAndAFileCopiedInLaterIsIngestedAgain()
+    public async Task ResetWithTheTokenEmptiesStudiesAndArchiveAndTheSeriesCopiedInAgainIsArchivedAgain()
     {
-        await using var service = await ServiceProcess.StartAsync(
-            null, "--EZDicomWatch:ArchiveMode=lossless_copy", "--EZDicomWatch:AdminApiToken=s3cret");
+        await using var service = await ServiceProcess.StartAsync(null, "--EZDicomWatch:AdminApiToken=s3cret");
         var spec = new ImageSpec();
-        TestDicom.Write(Path.Combine(service.WatchDirectory, "first.dcm"), spec);
-        Assert.True(await ServiceProcess.EventuallyAsync(async () => (await ArchiveFilesAsync(service)).Count == 1, Timeout));
+        var source = Directory.CreateTempSubdirectory("ezdw-src-").FullName;
+        var files = TestDicom.WriteSeries(source, spec, 3);
+        CopyInto(service, files, "first");
+        Assert.True(await ServiceProcess.EventuallyAsync(async () => await VolumeCountAsync(service) == 1, Timeout));
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await ResetAsync(service, "wrong")).StatusCode);
         Assert.Equal(1, await StudyCountAsync(service));
@@ -102,15 +100,28 @@ public sealed class ArchiveTests
         using var reset = await ResetAsync(service, "s3cret");
         Assert.Equal(HttpStatusCode.OK, reset.StatusCode);
         using var result = JsonDocument.Parse(await reset.Content.ReadAsStringAsync());
-        Assert.Equal(1, result.RootElement.GetProperty("deletedArchiveFiles").GetInt32());
+        Assert.Equal(2, result.RootElement.GetProperty("deletedArchiveFiles").GetInt32());
         Assert.Equal(0, await StudyCountAsync(service));
         Assert.Empty(await ArchiveFilesAsync(service));
 
-        TestDicom.Write(Path.Combine(service.WatchDirectory, "again.dcm"), spec);
-        Assert.True(await ServiceProcess.EventuallyAsync(async () => (await ArchiveFilesAsync(service)).Count == 1, Timeout));
+        // 同一 Study 再次拷入：重新入库，归档体数据重新写出（之前的文件只做基线，不再入库）
+        CopyInto(service, files, "again");
+        Assert.True(await ServiceProcess.EventuallyAsync(async () => await VolumeCountAsync(service) == 1, Timeout));
         using var study = JsonDocument.Parse(await service.Http.GetStringAsync($"/api/studies/{spec.StudyInstanceUid}"));
-        Assert.Equal(1, study.RootElement.GetProperty("instanceCount").GetInt32());
+        Assert.Equal(3, study.RootElement.GetProperty("instanceCount").GetInt32());
     }
+
+    private static void CopyInto(ServiceProcess service, IEnumerable<string> files, string folder)
+    {
+        Directory.CreateDirectory(Path.Combine(service.WatchDirectory, folder));
+        foreach (var file in files)
+        {
+            File.Copy(file, Path.Combine(service.WatchDirectory, folder, Path.GetFileName(file)));
+        }
+    }
+
+    private static async Task<int> VolumeCountAsync(ServiceProcess service)
+        => (await ArchiveFilesAsync(service)).Count(f => f.EndsWith("volume_cache_ds2.bin", StringComparison.Ordinal));
 
     private static async Task<JsonElement> ReceiveUntilAsync(ClientWebSocket socket, List<JsonElement> seen, string eventType)
     {
