@@ -177,9 +177,15 @@ public sealed class StudyImageListWindow : Window
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
-            // 文件清单中的 ArchiveDirectory 即该检查的归档目录
-            var manifest = await Task.Run(() => _archiveService.BuildStudyFileManifestAsync(row.Item.StudyInstanceUid));
-            var directory = manifest?.ArchiveDirectory;
+            var archiveRoot = await Task.Run(() => _archiveService.BuildDirectoryManifest().Directories.First(d => d.Key == "archive").Path);
+            var directory = StudyArchiveService.GetStudyArchiveDirectory(archiveRoot, new StudyRecord
+            {
+                StudyInstanceUid = row.Item.StudyInstanceUid,
+                PatientId = row.Item.PatientId,
+                PatientName = row.Item.PatientName,
+                StudyDate = row.Item.StudyDate,
+                Modality = row.Item.Modality
+            });
             if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))
             {
                 MessageBox.Show(this, $"该检查尚未归档：{row.Patient} {row.StudyDate}", "影像清单", MessageBoxButton.OK, MessageBoxImage.Information);
