@@ -36,8 +36,7 @@ public sealed class PhotoPanoramicTests
         Assert.True((await forced.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("generatedAtUtc").GetDateTime() > generated);
 
         // 绝对路径（photos//tmp/...）离开 Study 目录：即使文件存在也 404
-        var photoRoot = (await GetJsonAsync(service, "/api/settings/directories")).GetProperty("photoExportDirectory").GetString()!;
-        var secret = Path.GetFullPath(Path.Combine(service.Home, photoRoot, "secret.txt"));
+        var secret = Path.Combine(service.PhotoDirectory, "secret.txt");
         File.WriteAllText(secret, "outside the study folder");
         foreach (var name in new[] { secret, "missing.jpg" })
         {
