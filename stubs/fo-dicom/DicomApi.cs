@@ -12,27 +12,25 @@ namespace FellowOakDicom
     public enum FileReadOption
     {
         Default,
-        ReadLargeOnDemand,
-        SkipLargeTags,
-        ReadAll
+        SkipLargeTags
     }
 
     public class DicomFileException : Exception
     {
-        public DicomFileException(string message) : base(message) { }
+        internal DicomFileException(string message) : base(message) { }
         internal DicomFileException(string message, Exception inner) : base(message, inner) { }
     }
 
     public sealed class DicomFile
     {
-        public DicomFileMetaInformation FileMetaInfo { get; } = new();
+        internal DicomFileMetaInformation FileMetaInfo { get; } = new();
         public DicomDataset Dataset { get; } = new();
 
         public static DicomFile Open(string fileName) => Open(fileName, FileReadOption.Default);
         public static DicomFile Open(string fileName, FileReadOption readOption) => DicomReader.Read(fileName, readOption);
     }
 
-    public sealed class DicomFileMetaInformation
+    internal sealed class DicomFileMetaInformation
     {
         public DicomTransferSyntax TransferSyntax { get; internal set; } = DicomTransferSyntax.ImplicitVRLittleEndian;
 
@@ -40,7 +38,7 @@ namespace FellowOakDicom
         internal DicomDataset Elements { get; } = new();
     }
 
-    public sealed class DicomTransferSyntax
+    internal sealed class DicomTransferSyntax
     {
         public static readonly DicomTransferSyntax ImplicitVRLittleEndian = new("1.2.840.10008.1.2", false);
         public static readonly DicomTransferSyntax ExplicitVRLittleEndian = new("1.2.840.10008.1.2.1", false);
@@ -56,7 +54,7 @@ namespace FellowOakDicom
         public override string ToString() => UID.UID;
     }
 
-    public sealed class DicomUID
+    internal sealed class DicomUID
     {
         public DicomUID(string uid) => UID = uid;
         public string UID { get; }
@@ -65,7 +63,7 @@ namespace FellowOakDicom
 
     public sealed class DicomVR
     {
-        public DicomVR(string code) => Code = code;
+        internal DicomVR(string code) => Code = code;
         public string Code { get; }
         public override string ToString() => Code;
     }
@@ -92,27 +90,11 @@ namespace FellowOakDicom
             ["OF"] = typeof(float), ["FD"] = typeof(double), ["OD"] = typeof(double), ["SV"] = typeof(long), ["UV"] = typeof(ulong),
             ["OV"] = typeof(ulong)
         };
-        private static readonly HashSet<string> MultiValuedBinaryVrs = ["US", "SS", "UL", "SL", "FL", "FD", "AT", "SV", "UV"];
         private static readonly HashSet<string> SingleValuedTextVrs = ["LT", "ST", "UR", "UT"];
         private static readonly Regex Iso2022Escape = new(@"\u001B[\u0020-\u002F]*[\u0030-\u007E]");
 
-        public DicomElement(DicomTag tag, DicomVR vr, byte[] data) : base(tag, vr) => Buffer = new MemoryByteBuffer(data);
-        public IO.Buffer.IByteBuffer Buffer { get; }
-
-        public int Count
-        {
-            get
-            {
-                string vr = ValueRepresentation.Code;
-                var data = Buffer.Data;
-                if (BinaryVrs.TryGetValue(vr, out var type))
-                {
-                    return MultiValuedBinaryVrs.Contains(vr) ? data.Length / Marshal.SizeOf(type) : data.Length > 0 ? 1 : 0;
-                }
-                string text = Encoding.Latin1.GetString(data).TrimEnd(' ', '\0');
-                return text.Trim(' ', '\0').Length == 0 ? 0 : SingleValuedTextVrs.Contains(vr) ? 1 : text.Count(c => c == '\\') + 1;
-            }
-        }
+        internal DicomElement(DicomTag tag, DicomVR vr, byte[] data) : base(tag, vr) => Buffer = new MemoryByteBuffer(data);
+        internal IO.Buffer.IByteBuffer Buffer { get; }
 
         private bool IsBinary => BinaryVrs.ContainsKey(ValueRepresentation.Code) && ValueRepresentation.Code != "UN";
 
@@ -198,12 +180,10 @@ namespace FellowOakDicom
         }
     }
 
-    public sealed class DicomSequence : DicomItem, IEnumerable<DicomDataset>
+    public sealed class DicomSequence : DicomItem
     {
-        public DicomSequence(DicomTag tag, IEnumerable<DicomDataset> items) : base(tag, new DicomVR("SQ")) => Items = items.ToList();
+        internal DicomSequence(DicomTag tag, IEnumerable<DicomDataset> items) : base(tag, new DicomVR("SQ")) => Items = items.ToList();
         public IList<DicomDataset> Items { get; }
-        public IEnumerator<DicomDataset> GetEnumerator() => Items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed class DicomDataset : IEnumerable<DicomItem>
@@ -211,7 +191,7 @@ namespace FellowOakDicom
         private static readonly Encoding Gb18030 = CodePagesEncodingProvider.Instance.GetEncoding(54936)!;
         private readonly SortedDictionary<DicomTag, DicomItem> _items = new();
 
-        public DicomTransferSyntax InternalTransferSyntax { get; internal set; } = DicomTransferSyntax.ExplicitVRLittleEndian;
+        internal DicomTransferSyntax InternalTransferSyntax { get; set; } = DicomTransferSyntax.ExplicitVRLittleEndian;
 
         // The enclosing dataset of a sequence item, whose Specific Character Set the item inherits.
         internal DicomDataset? Parent { get; init; }
@@ -271,7 +251,6 @@ namespace FellowOakDicom
             }
         }
 
-        public DicomSequence? GetSequence(DicomTag tag) => _items.TryGetValue(tag, out var item) ? item as DicomSequence : null;
         public IEnumerator<DicomItem> GetEnumerator() => _items.Values.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -286,7 +265,7 @@ namespace FellowOakDicom
                     ? $"DICOM tag {Describe(tag)} was skipped when the file was read (FileReadOption.SkipLargeTags)."
                     : $"DICOM tag {Describe(tag)} not found in dataset.");
             }
-            return item as DicomElement ?? throw new InvalidOperationException($"DICOM tag {Describe(tag)} is a sequence; use GetSequence.");
+            return item as DicomElement ?? throw new InvalidOperationException($"DICOM tag {Describe(tag)} is a sequence.");
         }
 
         private static string Describe(DicomTag tag) => $"{tag} {tag.DictionaryEntry.Keyword}".TrimEnd();
@@ -296,7 +275,6 @@ namespace FellowOakDicom
     {
         public MemoryByteBuffer(byte[] data) => Data = data;
         public byte[] Data { get; }
-        public long Size => Data.Length;
     }
 }
 
@@ -305,7 +283,6 @@ namespace FellowOakDicom.IO.Buffer
     public interface IByteBuffer
     {
         byte[] Data { get; }
-        long Size { get; }
     }
 }
 
@@ -315,13 +292,11 @@ namespace FellowOakDicom.Imaging
     {
         public int Width { get; private set; }
         public int Height { get; private set; }
-        public int NumberOfFrames { get; private set; }
         public int BitsAllocated { get; private set; }
         public int BitsStored { get; private set; }
-        public int HighBit { get; private set; }
-        public int SamplesPerPixel { get; private set; }
         public PixelRepresentation PixelRepresentation { get; private set; }
-        public PhotometricInterpretation PhotometricInterpretation { get; private set; } = PhotometricInterpretation.Monochrome2;
+        private int NumberOfFrames { get; init; }
+        private int SamplesPerPixel { get; init; }
 
         private DicomDataset? _dataset;
 
@@ -329,7 +304,7 @@ namespace FellowOakDicom.Imaging
         {
         }
 
-        public static DicomPixelData Create(DicomDataset dataset, bool newPixelData = false)
+        public static DicomPixelData Create(DicomDataset dataset)
         {
             var syntax = dataset.InternalTransferSyntax;
             if (syntax.IsEncapsulated || dataset.GetItem(DicomTag.PixelData) is EncapsulatedPixelData)
@@ -347,11 +322,8 @@ namespace FellowOakDicom.Imaging
                 NumberOfFrames = Math.Max(1, dataset.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1)),
                 BitsAllocated = bitsAllocated,
                 BitsStored = bitsStored,
-                HighBit = dataset.GetSingleValueOrDefault(DicomTag.HighBit, bitsStored - 1),
                 SamplesPerPixel = dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, 1),
-                PixelRepresentation = dataset.GetSingleValueOrDefault(DicomTag.PixelRepresentation, PixelRepresentation.Unsigned),
-                PhotometricInterpretation = PhotometricInterpretation.Parse(
-                    dataset.TryGetString(DicomTag.PhotometricInterpretation, out var pi) ? pi.Trim() : string.Empty)
+                PixelRepresentation = dataset.GetSingleValueOrDefault(DicomTag.PixelRepresentation, PixelRepresentation.Unsigned)
             };
         }
 
@@ -385,25 +357,5 @@ namespace FellowOakDicom.Imaging
     {
         Unsigned = 0,
         Signed = 1
-    }
-
-    public sealed class PhotometricInterpretation
-    {
-        public static readonly PhotometricInterpretation Monochrome1 = new("MONOCHROME1");
-        public static readonly PhotometricInterpretation Monochrome2 = new("MONOCHROME2");
-        public static readonly PhotometricInterpretation Rgb = new("RGB");
-
-        private PhotometricInterpretation(string value) => Value = value;
-        public string Value { get; }
-        public override string ToString() => Value;
-
-        // Other interpretations (YBR_FULL, PALETTE COLOR, ...) get an instance of their own, not a public field.
-        internal static PhotometricInterpretation Parse(string value) => value switch
-        {
-            "" or "MONOCHROME2" => Monochrome2,
-            "MONOCHROME1" => Monochrome1,
-            "RGB" => Rgb,
-            _ => new PhotometricInterpretation(value)
-        };
     }
 }

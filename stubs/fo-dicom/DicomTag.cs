@@ -5,73 +5,64 @@ namespace FellowOakDicom
 {
     public sealed class DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
     {
+        // Tags the project does not name: their keywords and VRs still serve the header JSON and implicit VR reading.
+        private static readonly (uint Tag, string Keyword, string Vr)[] OtherTags =
+        [
+            (0x00020000, "FileMetaInformationGroupLength", "UL"), (0x00020002, "MediaStorageSOPClassUID", "UI"),
+            (0x00020003, "MediaStorageSOPInstanceUID", "UI"), (0x00080008, "ImageType", "CS"),
+            (0x00080016, "SOPClassUID", "UI"), (0x00080021, "SeriesDate", "DA"), (0x00080023, "ContentDate", "DA"),
+            (0x00080030, "StudyTime", "TM"), (0x00080050, "AccessionNumber", "SH"), (0x00080070, "Manufacturer", "LO"),
+            (0x00080080, "InstitutionName", "LO"), (0x00080090, "ReferringPhysicianName", "PN"),
+            (0x00081030, "StudyDescription", "LO"), (0x0008103E, "SeriesDescription", "LO"),
+            (0x00081090, "ManufacturerModelName", "LO"), (0x00100030, "PatientBirthDate", "DA"),
+            (0x00100040, "PatientSex", "CS"), (0x00101010, "PatientAge", "AS"), (0x00180015, "BodyPartExamined", "CS"),
+            (0x00180060, "KVP", "DS"), (0x00200010, "StudyID", "SH"), (0x00200011, "SeriesNumber", "IS"),
+            (0x00200052, "FrameOfReferenceUID", "UI"), (0x00280102, "HighBit", "US"),
+            (0x00281054, "RescaleType", "LO")
+        ];
+
         // Declared before the tags: static fields initialise in text order.
-        private static readonly Dictionary<uint, string> Keywords = new();
+        private static readonly Dictionary<uint, string> Keywords = OtherTags.ToDictionary(t => t.Tag, t => t.Keyword);
 
         // VRs for implicit VR reading: the tags below add theirs; these are common sequences and their item tags.
-        private static readonly Dictionary<uint, string> Vrs = new()
+        private static readonly Dictionary<uint, string> Vrs = new Dictionary<uint, string>
         {
             [0x00081032] = "SQ", [0x00081110] = "SQ", [0x00081111] = "SQ", [0x00081115] = "SQ", [0x00081140] = "SQ",
             [0x00081150] = "UI", [0x00081155] = "UI", [0x00082112] = "SQ", [0x00089215] = "SQ", [0x00400260] = "SQ",
             [0x00400275] = "SQ", [0x52009229] = "SQ", [0x52009230] = "SQ"
-        };
+        }.Concat(OtherTags.ToDictionary(t => t.Tag, t => t.Vr)).ToDictionary();
 
-        public static readonly DicomTag FileMetaInformationGroupLength = new(0x0002, 0x0000, "FileMetaInformationGroupLength", "UL");
-        public static readonly DicomTag MediaStorageSOPClassUID = new(0x0002, 0x0002, "MediaStorageSOPClassUID", "UI");
-        public static readonly DicomTag MediaStorageSOPInstanceUID = new(0x0002, 0x0003, "MediaStorageSOPInstanceUID", "UI");
-        public static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010, "TransferSyntaxUID", "UI");
-        public static readonly DicomTag SpecificCharacterSet = new(0x0008, 0x0005, "SpecificCharacterSet", "CS");
-        public static readonly DicomTag ImageType = new(0x0008, 0x0008, "ImageType", "CS");
-        public static readonly DicomTag SOPClassUID = new(0x0008, 0x0016, "SOPClassUID", "UI");
+        internal static readonly DicomTag TransferSyntaxUID = new(0x0002, 0x0010, "TransferSyntaxUID", "UI");
+        internal static readonly DicomTag SpecificCharacterSet = new(0x0008, 0x0005, "SpecificCharacterSet", "CS");
         public static readonly DicomTag SOPInstanceUID = new(0x0008, 0x0018, "SOPInstanceUID", "UI");
         public static readonly DicomTag StudyDate = new(0x0008, 0x0020, "StudyDate", "DA");
-        public static readonly DicomTag SeriesDate = new(0x0008, 0x0021, "SeriesDate", "DA");
-        public static readonly DicomTag ContentDate = new(0x0008, 0x0023, "ContentDate", "DA");
-        public static readonly DicomTag StudyTime = new(0x0008, 0x0030, "StudyTime", "TM");
-        public static readonly DicomTag AccessionNumber = new(0x0008, 0x0050, "AccessionNumber", "SH");
         public static readonly DicomTag Modality = new(0x0008, 0x0060, "Modality", "CS");
-        public static readonly DicomTag Manufacturer = new(0x0008, 0x0070, "Manufacturer", "LO");
-        public static readonly DicomTag InstitutionName = new(0x0008, 0x0080, "InstitutionName", "LO");
-        public static readonly DicomTag ReferringPhysicianName = new(0x0008, 0x0090, "ReferringPhysicianName", "PN");
-        public static readonly DicomTag StudyDescription = new(0x0008, 0x1030, "StudyDescription", "LO");
-        public static readonly DicomTag SeriesDescription = new(0x0008, 0x103E, "SeriesDescription", "LO");
-        public static readonly DicomTag ManufacturerModelName = new(0x0008, 0x1090, "ManufacturerModelName", "LO");
         public static readonly DicomTag PatientName = new(0x0010, 0x0010, "PatientName", "PN");
         public static readonly DicomTag PatientID = new(0x0010, 0x0020, "PatientID", "LO");
-        public static readonly DicomTag PatientBirthDate = new(0x0010, 0x0030, "PatientBirthDate", "DA");
-        public static readonly DicomTag PatientSex = new(0x0010, 0x0040, "PatientSex", "CS");
-        public static readonly DicomTag PatientAge = new(0x0010, 0x1010, "PatientAge", "AS");
-        public static readonly DicomTag BodyPartExamined = new(0x0018, 0x0015, "BodyPartExamined", "CS");
         public static readonly DicomTag SliceThickness = new(0x0018, 0x0050, "SliceThickness", "DS");
-        public static readonly DicomTag KVP = new(0x0018, 0x0060, "KVP", "DS");
         public static readonly DicomTag SpacingBetweenSlices = new(0x0018, 0x0088, "SpacingBetweenSlices", "DS");
         public static readonly DicomTag StudyInstanceUID = new(0x0020, 0x000D, "StudyInstanceUID", "UI");
         public static readonly DicomTag SeriesInstanceUID = new(0x0020, 0x000E, "SeriesInstanceUID", "UI");
-        public static readonly DicomTag StudyID = new(0x0020, 0x0010, "StudyID", "SH");
-        public static readonly DicomTag SeriesNumber = new(0x0020, 0x0011, "SeriesNumber", "IS");
         public static readonly DicomTag InstanceNumber = new(0x0020, 0x0013, "InstanceNumber", "IS");
         public static readonly DicomTag ImagePositionPatient = new(0x0020, 0x0032, "ImagePositionPatient", "DS");
         public static readonly DicomTag ImageOrientationPatient = new(0x0020, 0x0037, "ImageOrientationPatient", "DS");
-        public static readonly DicomTag FrameOfReferenceUID = new(0x0020, 0x0052, "FrameOfReferenceUID", "UI");
         public static readonly DicomTag SliceLocation = new(0x0020, 0x1041, "SliceLocation", "DS");
-        public static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002, "SamplesPerPixel", "US");
+        internal static readonly DicomTag SamplesPerPixel = new(0x0028, 0x0002, "SamplesPerPixel", "US");
         public static readonly DicomTag PhotometricInterpretation = new(0x0028, 0x0004, "PhotometricInterpretation", "CS");
-        public static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008, "NumberOfFrames", "IS");
+        internal static readonly DicomTag NumberOfFrames = new(0x0028, 0x0008, "NumberOfFrames", "IS");
         public static readonly DicomTag Rows = new(0x0028, 0x0010, "Rows", "US");
         public static readonly DicomTag Columns = new(0x0028, 0x0011, "Columns", "US");
         public static readonly DicomTag PixelSpacing = new(0x0028, 0x0030, "PixelSpacing", "DS");
         public static readonly DicomTag BitsAllocated = new(0x0028, 0x0100, "BitsAllocated", "US");
-        public static readonly DicomTag BitsStored = new(0x0028, 0x0101, "BitsStored", "US");
-        public static readonly DicomTag HighBit = new(0x0028, 0x0102, "HighBit", "US");
-        public static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103, "PixelRepresentation", "US");
+        internal static readonly DicomTag BitsStored = new(0x0028, 0x0101, "BitsStored", "US");
+        internal static readonly DicomTag PixelRepresentation = new(0x0028, 0x0103, "PixelRepresentation", "US");
         public static readonly DicomTag WindowCenter = new(0x0028, 0x1050, "WindowCenter", "DS");
         public static readonly DicomTag WindowWidth = new(0x0028, 0x1051, "WindowWidth", "DS");
         public static readonly DicomTag RescaleIntercept = new(0x0028, 0x1052, "RescaleIntercept", "DS");
         public static readonly DicomTag RescaleSlope = new(0x0028, 0x1053, "RescaleSlope", "DS");
-        public static readonly DicomTag RescaleType = new(0x0028, 0x1054, "RescaleType", "LO");
         public static readonly DicomTag PixelData = new(0x7FE0, 0x0010, "PixelData", "OW");
 
-        public DicomTag(ushort group, ushort element)
+        internal DicomTag(ushort group, ushort element)
         {
             Group = group;
             Element = element;
@@ -106,7 +97,7 @@ namespace FellowOakDicom
 
     public sealed class DicomDictionaryEntry
     {
-        public DicomDictionaryEntry(string keyword) => Keyword = keyword;
+        internal DicomDictionaryEntry(string keyword) => Keyword = keyword;
         public string Keyword { get; }
     }
 }
