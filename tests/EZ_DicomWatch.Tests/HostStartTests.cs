@@ -14,7 +14,13 @@ public sealed class HostStartTests
         using var health = await service.Http.GetAsync("/health");
         Assert.Equal(HttpStatusCode.OK, health.StatusCode);
         using var healthJson = JsonDocument.Parse(await health.Content.ReadAsStringAsync());
-        Assert.Equal("DALRALIA-DicomWatch", healthJson.RootElement.GetProperty("service").GetString());
+        var root = healthJson.RootElement;
+        var url = $"http://127.0.0.1:{service.HttpPort}";
+        Assert.Equal("DALRALIA-DicomWatch", root.GetProperty("service").GetString());
+        Assert.Equal("ok", root.GetProperty("status").GetString());
+        Assert.Equal(url, root.GetProperty("recommendedBaseUrl").GetString());
+        Assert.Equal([url], root.GetProperty("reachableBaseUrls").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(0, root.GetProperty("connectedWebSocketClients").GetInt32());
 
         using var studies = await service.Http.GetAsync("/api/studies");
         Assert.Equal(HttpStatusCode.OK, studies.StatusCode);

@@ -13,20 +13,6 @@ namespace EZ_DicomWatch.Tests;
 public sealed class NetworkTests
 {
     [Fact]
-    public async Task HealthReportsStatusLoopbackUrlAndClientCount()
-    {
-        await using var service = await ServiceProcess.StartAsync();
-
-        using var health = JsonDocument.Parse(await service.Http.GetStringAsync("/health"));
-        var root = health.RootElement;
-        var url = $"http://127.0.0.1:{service.HttpPort}";
-        Assert.Equal("ok", root.GetProperty("status").GetString());
-        Assert.Equal(url, root.GetProperty("recommendedBaseUrl").GetString());
-        Assert.Equal([url], root.GetProperty("reachableBaseUrls").EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal(0, root.GetProperty("connectedWebSocketClients").GetInt32());
-    }
-
-    [Fact]
     public async Task UdpProbeFromLoopbackGetsTheIdentityButAnnouncementsAreNotAnswered()
     {
         await using var service = await ServiceProcess.StartAsync(null, "--EZDicomWatch:UdpDiscoveryServerNo=7");
