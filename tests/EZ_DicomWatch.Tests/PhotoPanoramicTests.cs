@@ -187,7 +187,7 @@ public sealed class PhotoPanoramicTests
             using var response = await service.Http.GetAsync(url);
             found = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<JsonElement>() : null;
             return found is { } json && (until is null || until(json));
-        }, Timeout), url);
+        }, Timeout), url + "\n" + service.Output);
         return found!.Value;
     }
 
