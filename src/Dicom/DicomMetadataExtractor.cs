@@ -65,7 +65,7 @@ public sealed class DicomMetadataExtractor
             SliceLocation = double.TryParse(GetText(ds, DicomTag.SliceLocation), NumberStyles.Float, CultureInfo.InvariantCulture, out var slice)
                 ? slice
                 : null,
-            MetadataJson = BuildMetadataJson(ds)
+            Dataset = ds
         };
     }
 
@@ -81,7 +81,7 @@ public sealed class DicomMetadataExtractor
     }
 
     /// <summary>头信息 JSON：关键字（无关键字时为 "(gggg,eeee)"）→ 字符串值，序列为对象数组，像素及其他大块二进制不输出。</summary>
-    private static string BuildMetadataJson(DicomDataset ds)
+    internal static string BuildMetadataJson(DicomDataset ds)
     {
         using var stream = new MemoryStream();
         using (var writer = new Utf8JsonWriter(stream, JsonOptions))
@@ -123,6 +123,8 @@ public sealed class DicomMetadataExtractor
 
 public sealed class DicomMetadata
 {
+    private string? _metadataJson;
+
     public string StudyInstanceUid { get; init; } = string.Empty;
     public string SeriesInstanceUid { get; init; } = string.Empty;
     public string SopInstanceUid { get; init; } = string.Empty;
@@ -138,5 +140,8 @@ public sealed class DicomMetadata
     public int Columns { get; init; }
     public int BitsAllocated { get; init; }
     public double? SliceLocation { get; init; }
-    public string MetadataJson { get; init; } = string.Empty;
+    internal DicomDataset Dataset { get; init; } = null!;
+
+    /// <summary>头信息 JSON，按需生成（入库用不到）。</summary>
+    public string MetadataJson => _metadataJson ??= DicomMetadataExtractor.BuildMetadataJson(Dataset);
 }

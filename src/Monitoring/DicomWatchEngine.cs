@@ -12,10 +12,14 @@ public sealed class DicomWatchEngine : BackgroundService
 {
     private static readonly TimeSpan LoopInterval = TimeSpan.FromMilliseconds(300);
 
+    // 文件修改时间取自内核的粗粒度时钟，起点后立即写入的文件可能早于会话起点几毫秒；留出余量，避免当作历史文件
+    private static readonly TimeSpan TimestampTolerance = TimeSpan.FromMilliseconds(100);
+
     private readonly SettingsService _settingsService;
     private readonly EffectiveWatchDirectoryProvider _watchDirectoryProvider;
     private readonly SqliteDatabase _database;
     private readonly DicomMetadataExtractor _extractor;
+    private readonly DicomWatchFileInspector _inspector;
     private readonly WatchDirectoryCoordinator _watchCoordinator;
     private readonly WatchDirectoryEventDebouncer _debouncer;
     private readonly FileStabilityChecker _stabilityChecker;
@@ -31,6 +35,7 @@ public sealed class DicomWatchEngine : BackgroundService
         EffectiveWatchDirectoryProvider watchDirectoryProvider,
         SqliteDatabase database,
         DicomMetadataExtractor extractor,
+        DicomWatchFileInspector inspector,
         WatchDirectoryCoordinator watchCoordinator,
         WatchDirectoryEventDebouncer debouncer,
         FileStabilityChecker stabilityChecker,
@@ -44,6 +49,7 @@ public sealed class DicomWatchEngine : BackgroundService
         _watchDirectoryProvider = watchDirectoryProvider;
         _database = database;
         _extractor = extractor;
+        _inspector = inspector;
         _watchCoordinator = watchCoordinator;
         _debouncer = debouncer;
         _stabilityChecker = stabilityChecker;
@@ -71,6 +77,7 @@ public sealed class DicomWatchEngine : BackgroundService
             var nextScanUtc = NextPeriodicScanUtc();
             while (!stoppingToken.IsCancellationRequested)
             {
+                IReadOnlyList<string> stable = Array.Empty<string>();
                 try
                 {
                     if (_ingestGate.TryConsumeBaselineRequest())
@@ -83,7 +90,7 @@ public sealed class DicomWatchEngine : BackgroundService
                         nextScanUtc = NextPeriodicScanUtc();
                     }
 
-                    var stable = _stabilityChecker.CollectStableFiles();
+                    stable = _stabilityChecker.CollectStableFiles();
                     if (stable.Count > 0)
                     {
                         await IngestAsync(stable, stoppingToken).ConfigureAwait(false);
@@ -92,6 +99,10 @@ public sealed class DicomWatchEngine : BackgroundService
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     _logger.LogError(ex, "监控处理失败，将在下一轮重试");
+                    foreach (var filePath in stable)
+                    {
+                        _stabilityChecker.NotifyChanged(filePath);
+                    }
                 }
 
                 await Task.Delay(LoopInterval, stoppingToken).ConfigureAwait(false);
@@ -138,7 +149,7 @@ public sealed class DicomWatchEngine : BackgroundService
     private async Task BaselineAsync(CancellationToken cancellationToken)
     {
         using var scanLock = await _processingCoordinator.AcquireScanLockAsync(cancellationToken).ConfigureAwait(false);
-        var epochUtc = new DateTime(_ingestGate.EpochTicks, DateTimeKind.Utc);
+        var epochUtc = new DateTime(_ingestGate.EpochTicks, DateTimeKind.Utc) - TimestampTolerance;
         var historical = new List<(string FilePath, long FileSize, DateTime LastModifiedUtc)>();
         var recent = 0;
         foreach (var filePath in await FindUnprocessedFilesAsync(cancellationToken).ConfigureAwait(false))
@@ -206,21 +217,27 @@ public sealed class DicomWatchEngine : BackgroundService
                 }
             }
 
+            var inspections = new WatchFileInspection[candidates.Count];
             var parsed = new DicomMetadata?[candidates.Count];
-            var errors = new Exception?[candidates.Count];
             var parallelism = Math.Max(1, _settingsService.GetEffectiveOptions().IngestParallelism);
             await Parallel.ForEachAsync(
                 Enumerable.Range(0, candidates.Count),
                 new ParallelOptions { MaxDegreeOfParallelism = parallelism, CancellationToken = cancellationToken },
                 async (i, token) =>
                 {
+                    inspections[i] = await _inspector.InspectAsync(candidates[i].FilePath, token).ConfigureAwait(false);
+                    if (inspections[i].Readiness != WatchFileReadiness.Ready)
+                    {
+                        return;
+                    }
+
                     try
                     {
                         parsed[i] = await _extractor.ExtractAsync(candidates[i].FilePath, token).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
                     {
-                        errors[i] = ex;
+                        _logger.LogDebug(ex, "读取 DICOM 失败，稍后重试: {FilePath}", candidates[i].FilePath);
                     }
                 }).ConfigureAwait(false);
 
@@ -267,24 +284,15 @@ public sealed class DicomWatchEngine : BackgroundService
                         },
                         filePath, fileSize, lastModifiedUtc));
                 }
-                else if (!File.Exists(filePath))
+                else if (inspections[i].Readiness == WatchFileReadiness.NotDicom)
                 {
-                    continue;
-                }
-                else if (errors[i] is IOException || errors[i]?.InnerException is IOException
-                         || IsStillBeingWritten(filePath, fileSize, lastModifiedUtc))
-                {
-                    _logger.LogDebug("文件仍在写入或被占用，稍后重试: {FilePath}", filePath);
-                    _stabilityChecker.NotifyChanged(filePath);
-                }
-                else if (errors[i] == null)
-                {
-                    _logger.LogWarning("不是有效的 DICOM 文件（或缺少 Study/Series/SOP UID），已标记跳过: {FilePath}", filePath);
+                    _logger.LogWarning("{Message}，已标记跳过: {FilePath}", inspections[i].Message, filePath);
                     notDicom.Add(candidates[i]);
                 }
-                else
+                else if (inspections[i].Readiness != WatchFileReadiness.Missing)
                 {
-                    _logger.LogWarning(errors[i], "解析 DICOM 失败，等待定时扫描重试: {FilePath}", filePath);
+                    _logger.LogDebug("{Message}，稍后重试: {FilePath}", inspections[i].Message, filePath);
+                    _stabilityChecker.NotifyChanged(filePath);
                 }
             }
 
@@ -309,11 +317,5 @@ public sealed class DicomWatchEngine : BackgroundService
                 fileLock.Dispose();
             }
         }
-    }
-
-    private bool IsStillBeingWritten(string filePath, long fileSize, DateTime lastModifiedUtc)
-    {
-        var info = new FileInfo(filePath);
-        return info.Length != fileSize || info.LastWriteTimeUtc != lastModifiedUtc || _stabilityChecker.IsRecentlyModified(filePath);
     }
 }

@@ -292,9 +292,10 @@ public sealed class StudyArchiveService
                 continue;
             }
 
-            if (!File.Exists(instance.FilePath))
+            var inspection = await _inspector.InspectAsync(instance.FilePath).ConfigureAwait(false);
+            if (inspection.Readiness != WatchFileReadiness.Ready)
             {
-                _logger.LogWarning("归档跳过：源文件不存在 {Path}", instance.FilePath);
+                _logger.LogWarning("归档跳过：{Message} {Path}", inspection.Message, instance.FilePath);
                 continue;
             }
 

@@ -215,7 +215,6 @@ namespace FellowOakDicom
         }
 
         public bool Contains(DicomTag tag) => _items.ContainsKey(tag);
-        public string GetString(DicomTag tag) => GetElement(tag).GetString(TextEncoding);
 
         public bool TryGetString(DicomTag tag, out string value)
         {
