@@ -33,13 +33,20 @@ public static class NotificationBuilder
             .ToList();
     }
 
+    /// <summary>照片清单中某类文件（panoramic_cpr / panoramic_raw_npy）的下载地址；没有时为空。</summary>
+    public static string FindPhotoUrl(StudyPhotoManifest? photoManifest, string fileType)
+    {
+        return photoManifest?.Photos?.FirstOrDefault(p => p.FileType == fileType)?.DownloadUrl ?? string.Empty;
+    }
+
     public static StudyNotification BuildStudyNotification(
         StudyRecord study,
         bool archiveReady,
         long? volumeBinSizeBytes,
         int downsampleFactor,
         StudyPhotoManifest? photoManifest,
-        string? previewUrl)
+        string? previewUrl,
+        string serviceName)
     {
         var uid = study.StudyInstanceUid;
         var displayName = FormatPatientName(study.PatientName);
@@ -50,6 +57,7 @@ public static class NotificationBuilder
         return new StudyNotification
         {
             EventType = "new_study",
+            ServiceName = serviceName,
             Title = "新影像已入库",
             Message = $"{(displayName.Length > 0 ? displayName : "未知患者")} {displayDate} {displayModality}，共 {study.InstanceCount} 张影像",
             StudyInstanceUid = uid,
@@ -72,6 +80,8 @@ public static class NotificationBuilder
             PanoramicSource = photoManifest?.PanoramicSource ?? string.Empty,
             PanoramicReady = photoManifest?.PanoramicReady ?? false,
             PreviewUrl = photoUrls.Count > 0 ? photoUrls[0] : previewUrl ?? string.Empty,
+            PanoramicCprUrl = FindPhotoUrl(photoManifest, "panoramic_cpr"),
+            PanoramicRawNpyUrl = FindPhotoUrl(photoManifest, "panoramic_raw_npy"),
             TimestampUtc = DateTime.UtcNow
         };
     }

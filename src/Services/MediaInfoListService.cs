@@ -500,10 +500,10 @@ public sealed class MediaInfoListService
         return _photoExportService.GetPanoramicExportStatus(study).Ready || study.InstanceCount >= 3;
     }
 
-    private static bool IsCtCandidate(StudyRecord study)
+    internal static bool IsCtCandidate(StudyRecord study)
         => string.Equals(study.Modality, "CT", StringComparison.OrdinalIgnoreCase);
 
-    private static bool IsNativePanoramic(StudyRecord study)
+    internal static bool IsNativePanoramic(StudyRecord study)
         => NativePanoramicModalities.Any(modality => string.Equals(study.Modality, modality, StringComparison.OrdinalIgnoreCase));
 
     private static bool IsPlanarPhotoCandidate(StudyRecord study)

@@ -137,6 +137,8 @@ public sealed class StudyArchiveService
             PanoramicSource = photoManifest?.PanoramicSource ?? string.Empty,
             PanoramicReady = photoManifest?.PanoramicReady ?? false,
             PreviewUrl = photoUrls.Count > 0 ? photoUrls[0] : string.Empty,
+            PanoramicCprUrl = NotificationBuilder.FindPhotoUrl(photoManifest, "panoramic_cpr"),
+            PanoramicRawNpyUrl = NotificationBuilder.FindPhotoUrl(photoManifest, "panoramic_raw_npy"),
             Files = files
         };
     }
@@ -248,11 +250,11 @@ public sealed class StudyArchiveService
         }
 
         StudyPhotoManifest? photoManifest = null;
+        var photoService = services.GetRequiredService<StudyPhotoExportService>();
         if (planar)
         {
             try
             {
-                var photoService = services.GetRequiredService<StudyPhotoExportService>();
                 if (photoService.IsPlanarPhotoExportEnabled)
                 {
                     photoManifest = await photoService.ExportPlanarStudyAsync(studyInstanceUid, CancellationToken.None).ConfigureAwait(false);
@@ -261,6 +263,17 @@ public sealed class StudyArchiveService
             catch (Exception ex)
             {
                 _logger.LogError(ex, "平面片照片导出失败: {StudyUid}", studyInstanceUid);
+            }
+        }
+        else if (photoService.IsPanoramicExportEnabled && MediaInfoListService.IsCtCandidate(study))
+        {
+            try
+            {
+                photoManifest = await photoService.ExportStudyAsync(studyInstanceUid, CancellationToken.None).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "CBCT 全景片导出失败: {StudyUid}", studyInstanceUid);
             }
         }
 
@@ -273,7 +286,7 @@ public sealed class StudyArchiveService
         var instances = await _database.GetInstancesByStudyAsync(studyInstanceUid).ConfigureAwait(false);
         var previewUrl = instances.Count > 0 ? $"/api/instances/{instances[instances.Count / 2].SopInstanceUid}/render" : null;
         var notification = NotificationBuilder.BuildStudyNotification(
-            study, archiveReady, volume?.BinSizeBytes, options.DefaultVolumeDownsample, photoManifest, previewUrl);
+            study, archiveReady, volume?.BinSizeBytes, options.DefaultVolumeDownsample, photoManifest, previewUrl, options.ServiceName);
         await _notifications.BroadcastAsync(notification).ConfigureAwait(false);
         _logger.LogInformation(
             "已推送新 Study 通知: {StudyUid}, 影像={Count}, 客户端={Clients}",

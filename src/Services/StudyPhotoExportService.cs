@@ -132,6 +132,8 @@ public sealed class StudyPhotoExportService
                 ExportMode = PlanarExportMode,
                 PhotoCount = entries.Count,
                 Photos = entries,
+                PanoramicReady = MediaInfoListService.IsNativePanoramic(study),
+                PanoramicSource = MediaInfoListService.IsNativePanoramic(study) ? "native_dicom" : null,
                 GeneratedAtUtc = DateTime.UtcNow
             };
             await WriteManifestAsync(directory, manifest, cancellationToken).ConfigureAwait(false);
@@ -387,12 +389,16 @@ public sealed class StudyPhotoExportService
     private static bool HasPanoramicFiles(string directory)
         => new[] { CprFileName, MipFileName, RawNpyFileName }.All(name => File.Exists(Path.Combine(directory, name)));
 
-    private string GetStudyDirectory(string studyInstanceUid)
+    /// <summary>某 Study 的照片导出目录（photoExportRoot 下）。</summary>
+    public static string GetStudyPhotoDirectory(string photoExportRoot, string studyInstanceUid)
     {
         // UID 只含数字和点；其他字符替换为 '_'，全为点时不作目录名
         var safe = new string(studyInstanceUid.Select(c => char.IsAsciiLetterOrDigit(c) || c is '.' or '-' or '_' ? c : '_').ToArray());
-        return Path.Combine(_settingsService.ResolvePhotoExportDirectory(), safe.Trim('.').Length > 0 ? safe : "_");
+        return Path.Combine(photoExportRoot, safe.Trim('.').Length > 0 ? safe : "_");
     }
+
+    private string GetStudyDirectory(string studyInstanceUid)
+        => GetStudyPhotoDirectory(_settingsService.ResolvePhotoExportDirectory(), studyInstanceUid);
 
     private static string? ResolveInside(string directory, string fileName)
     {

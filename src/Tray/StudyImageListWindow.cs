@@ -177,8 +177,8 @@ public sealed class StudyImageListWindow : Window
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
-            var archiveRoot = await Task.Run(() => _archiveService.BuildDirectoryManifest().Directories.First(d => d.Key == "archive").Path);
-            var directory = StudyArchiveService.GetStudyArchiveDirectory(archiveRoot, new StudyRecord
+            var roots = await Task.Run(() => _archiveService.BuildDirectoryManifest().Directories);
+            var directory = StudyArchiveService.GetStudyArchiveDirectory(roots.First(d => d.Key == "archive").Path, new StudyRecord
             {
                 StudyInstanceUid = row.Item.StudyInstanceUid,
                 PatientId = row.Item.PatientId,
@@ -186,6 +186,12 @@ public sealed class StudyImageListWindow : Window
                 StudyDate = row.Item.StudyDate,
                 Modality = row.Item.Modality
             });
+            if (!Directory.Exists(directory))
+            {
+                // 平面片（volume_binary 模式）无归档目录，只有导出的照片目录
+                directory = StudyPhotoExportService.GetStudyPhotoDirectory(roots.First(d => d.Key == "photoExport").Path, row.Item.StudyInstanceUid);
+            }
+
             if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory))
             {
                 MessageBox.Show(this, $"该检查尚未归档：{row.Patient} {row.StudyDate}", "影像清单", MessageBoxButton.OK, MessageBoxImage.Information);

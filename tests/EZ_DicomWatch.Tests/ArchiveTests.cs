@@ -16,7 +16,7 @@ public sealed class ArchiveTests
     [InlineData("lossless_copy", ".dcm.gz", 5)]
     public async Task IngestedStudyIsArchivedAndAnnouncedOnceBetweenHeartbeats(string mode, string archivedSuffix, int archivedCount)
     {
-        await using var service = await ServiceProcess.StartAsync(null, $"--EZDicomWatch:ArchiveMode={mode}");
+        await using var service = await ServiceProcess.StartAsync(null, $"--EZDicomWatch:ArchiveMode={mode}", "--EZDicomWatch:ServiceName=诊所A");
         using var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{service.HttpPort}/ws/notifications"), CancellationToken.None);
         var spec = new ImageSpec { PatientName = "WANG^WU", StudyDate = "20240315" };
@@ -29,6 +29,7 @@ public sealed class ArchiveTests
 
         var uid = spec.StudyInstanceUid;
         Assert.Equal(uid, note.GetProperty("studyInstanceUid").GetString());
+        Assert.Equal("诊所A", note.GetProperty("serviceName").GetString());
         Assert.Equal("WANG WU", note.GetProperty("displayPatientName").GetString());
         Assert.Equal("2024-03-15", note.GetProperty("displayStudyDate").GetString());
         Assert.Equal(5, note.GetProperty("instanceCount").GetInt32());
@@ -123,7 +124,7 @@ public sealed class ArchiveTests
     private static async Task<int> VolumeCountAsync(ServiceProcess service)
         => (await ArchiveFilesAsync(service)).Count(f => f.EndsWith("volume_cache_ds2.bin", StringComparison.Ordinal));
 
-    private static async Task<JsonElement> ReceiveUntilAsync(ClientWebSocket socket, List<JsonElement> seen, string eventType)
+    internal static async Task<JsonElement> ReceiveUntilAsync(ClientWebSocket socket, List<JsonElement> seen, string eventType)
     {
         using var cts = new CancellationTokenSource(Timeout);
         var buffer = new byte[1 << 16];

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using EZ_DicomWatch.Tests.Support;
@@ -18,7 +19,7 @@ public sealed class PhotoPanoramicTests
     public async Task CrStudyGetsJpegAndManifest_NamesLeavingItsFolderAre404_PanoramicIsOffByDefault()
     {
         await using var service = await ServiceProcess.StartAsync();
-        var uid = WriteCr(service);
+        var uid = WritePlanar(service);
 
         var manifest = await GetJsonAsync(service, $"/api/studies/{uid}/photo-manifest");
         Assert.Contains("planar", manifest.GetProperty("exportMode").GetString());
@@ -49,10 +50,29 @@ public sealed class PhotoPanoramicTests
     }
 
     [Fact]
-    public async Task CbctPanoramicShowsArchAsBandAcrossWidth_ArchGuideCurveLiesOnArch()
+    public async Task CbctPanoramicShowsArchAsBandAcrossWidth_ArchGuideCurveLiesOnArch_NotificationsCarryPanoramics()
     {
         await using var service = await ServiceProcess.StartAsync(null, PanoramicOn);
+        using var socket = new ClientWebSocket();
+        await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{service.HttpPort}/ws/notifications"), CancellationToken.None);
+        var px = WritePlanar(service, "PX");
         var uid = await WriteCbctAsync(service);
+
+        // 开启全景导出时归档即导出 CBCT 全景片：通知与文件清单给出同样可下载的地址；PX 为设备原生全景片
+        var seen = new List<JsonElement>();
+        await ArchiveTests.ReceiveUntilAsync(socket, seen, "new_study");
+        await ArchiveTests.ReceiveUntilAsync(socket, seen, "new_study");
+        var notes = seen.Where(m => m.GetProperty("eventType").GetString() == "new_study").ToDictionary(m => m.GetProperty("modality").GetString()!);
+        var fileManifest = await GetJsonAsync(service, $"/api/studies/{uid}/file-manifest");
+        Assert.Equal(("ct_derived", true), (notes["CT"].GetProperty("panoramicSource").GetString(), notes["CT"].GetProperty("panoramicReady").GetBoolean()));
+        Assert.Equal(fileManifest.GetProperty("panoramicCprUrl").GetString(), notes["CT"].GetProperty("panoramicCprUrl").GetString());
+        Assert.Equal(fileManifest.GetProperty("panoramicRawNpyUrl").GetString(), notes["CT"].GetProperty("panoramicRawNpyUrl").GetString());
+        Assert.Equal("JPEG", Image.DetectFormat(await GetBytesAsync(service, notes["CT"].GetProperty("panoramicCprUrl").GetString()!)).Name);
+        Assert.Equal("\x93NUMPY", Encoding.Latin1.GetString(await GetBytesAsync(service, notes["CT"].GetProperty("panoramicRawNpyUrl").GetString()!), 0, 6));
+        foreach (var json in new[] { notes["PX"], await GetJsonAsync(service, $"/api/studies/{px}/file-manifest") })
+        {
+            Assert.Equal(("native_dicom", true), (json.GetProperty("panoramicSource").GetString(), json.GetProperty("panoramicReady").GetBoolean()));
+        }
 
         foreach (var projection in new[] { "opg", "mip", "mean", "softmip" })
         {
@@ -82,6 +102,7 @@ public sealed class PhotoPanoramicTests
     {
         await using var service = await ServiceProcess.StartAsync(null, PanoramicOn);
         var uid = await WriteCbctAsync(service);
+        await GetJsonAsync(service, $"/api/studies/{uid}/photo-manifest"); // 归档时的自动导出已完成
         var meta = await GetJsonAsync(service, $"/api/studies/{uid}/panoramic/arch-guide");
         double scale = (double)Size / meta.GetProperty("imageWidth").GetInt32();
         var archPoints = new[] { (16, 48), (17, 24), (32, 14), (47, 24), (48, 48) }
@@ -124,7 +145,7 @@ public sealed class PhotoPanoramicTests
     public async Task MediaListShowsCrUnderPhotoAndCtUnderCtWithWorkingUrls()
     {
         await using var service = await ServiceProcess.StartAsync(null, PanoramicOn);
-        var cr = WriteCr(service);
+        var cr = WritePlanar(service);
         var ct = await WriteCbctAsync(service);
         await GetJsonAsync(service, $"/api/studies/{cr}/photo-manifest");
         using var export = await service.Http.PostAsync($"/api/studies/{ct}/export-photos", null);
@@ -154,11 +175,11 @@ public sealed class PhotoPanoramicTests
         ? Math.Abs(Math.Sqrt((x - 32) * (x - 32) + (y - 30) * (y - 30)) - 16)
         : Math.Min(Math.Abs(x - 16), Math.Abs(x - 48)) + Math.Max(0, y - 50);
 
-    private static string WriteCr(ServiceProcess service)
+    private static string WritePlanar(ServiceProcess service, string modality = "CR")
     {
-        var spec = new ImageSpec { Modality = "CR", Rows = 30, Columns = 40 };
+        var spec = new ImageSpec { Modality = modality, Rows = 30, Columns = 40 };
         spec.Pixels = Enumerable.Range(0, 30 * 40).Select(i => (short)(i % 40 * 100)).ToArray();
-        TestDicom.Write(Path.Combine(service.WatchDirectory, "cr.dcm"), spec);
+        TestDicom.Write(Path.Combine(service.WatchDirectory, $"{modality}.dcm"), spec);
         return spec.StudyInstanceUid;
     }
 
