@@ -306,7 +306,7 @@ namespace FellowOakDicom.Imaging
         public static DicomPixelData Create(DicomDataset dataset)
         {
             var syntax = dataset.InternalTransferSyntax;
-            if (syntax.IsEncapsulated || dataset.GetItem(DicomTag.PixelData) is EncapsulatedPixelData)
+            if ((syntax.IsEncapsulated || dataset.GetItem(DicomTag.PixelData) is EncapsulatedPixelData) && !DicomFrameDecoder.CanDecode(syntax.UID.UID))
             {
                 throw new NotSupportedException(
                     $"压缩像素数据（传输语法 {syntax.UID.UID}）无可用解码器 / no decoder for compressed pixel data (transfer syntax {syntax.UID.UID}).");
@@ -340,6 +340,11 @@ namespace FellowOakDicom.Imaging
             if (dataset.GetItem(DicomTag.PixelData) is not DicomElement element)
             {
                 throw new InvalidOperationException("The dataset has no PixelData (7FE0,0010).");
+            }
+            if (element is EncapsulatedPixelData encapsulated)
+            {
+                var compressed = encapsulated.Frame(frame, NumberOfFrames);
+                return new MemoryByteBuffer(DicomFrameDecoder.Decode(dataset.InternalTransferSyntax.UID.UID, compressed, Width, Height, SamplesPerPixel, BitsAllocated));
             }
             long frameSize = (long)Width * Height * SamplesPerPixel * BitsAllocated / 8;
             var data = element.Buffer.Data;

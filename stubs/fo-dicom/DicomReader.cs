@@ -1,6 +1,7 @@
 // Stand-in for fo-dicom 5 (FellowOakDicom), which no package registry here serves.
 // The reader behind DicomFile.Open, written from DICOM PS3.5/PS3.10: explicit and implicit VR little endian, nested
-// sequences and items of defined and undefined length; encapsulated pixel data is walked over, never decoded.
+// sequences and items of defined and undefined length; the fragments of encapsulated pixel data are kept for
+// DicomPixelData, which decodes them (DicomCodecs.cs).
 using System.Buffers.Binary;
 using System.Text;
 
@@ -145,15 +146,17 @@ namespace FellowOakDicom
             {
                 throw Error($"{tag}: undefined length is not allowed for VR {vr}.");
             }
-            long size = length == UndefinedLength ? SkipFragments(tag) : length;
+            var items = length == UndefinedLength ? WalkFragments(tag) : null;
+            long size = items?.Sum(item => (long)item.Length) ?? length;
             if (_skipLarge && size > LargeValueSize)
             {
-                _stream.Position += length == UndefinedLength ? 0 : length;
+                _stream.Position += items is null ? length : 0;
                 dataset.SkippedTags.Add(tag);
             }
-            else if (length == UndefinedLength)
+            else if (items is not null)
             {
-                dataset.Add(new EncapsulatedPixelData(tag, new DicomVR(vr)));
+                var values = items.Select(item => ReadBytesAt(item.Offset, (int)item.Length)).ToList();
+                dataset.Add(new EncapsulatedPixelData(tag, new DicomVR(vr), values.FirstOrDefault() ?? [], values.Skip(1).ToList()));
             }
             else
             {
@@ -191,24 +194,25 @@ namespace FellowOakDicom
                 : throw Error($"sequence {tag}: an item runs past the end of the sequence (offset {end}).");
         }
 
-        // Walks the items of encapsulated pixel data (offset table, then fragments) up to the sequence delimiter.
-        private long SkipFragments(DicomTag tag)
+        // Walks the items of encapsulated pixel data (basic offset table, then fragments) up to the sequence delimiter;
+        // returns where each item's value lies in the file.
+        private List<(long Offset, uint Length)> WalkFragments(DicomTag tag)
         {
-            long total = 0;
+            var items = new List<(long Offset, uint Length)>();
             while (true)
             {
                 var (start, element, length) = ReadItemHeader(tag);
                 if (element == 0xE0DD)
                 {
-                    return total;
+                    return items;
                 }
                 if (element != 0xE000 || length == UndefinedLength)
                 {
                     throw Error($"{tag}: invalid fragment item (FFFE,{element:X4}) at offset {start} in encapsulated pixel data.");
                 }
                 Need(length, tag);
+                items.Add((Position, length));
                 _stream.Position += length;
-                total += length;
             }
         }
 
@@ -281,9 +285,47 @@ namespace FellowOakDicom
         private DicomFileException Error(string message) => new($"{_path}: {message}");
     }
 
-    // Encapsulated (compressed) pixel data: present in the dataset, fragments not loaded; DicomPixelData refuses it.
+    // Encapsulated (compressed) pixel data (PS3.5 A.4): the basic offset table and the fragments, as stored.
     internal sealed class EncapsulatedPixelData : DicomElement
     {
-        public EncapsulatedPixelData(DicomTag tag, DicomVR vr) : base(tag, vr, []) { }
+        public EncapsulatedPixelData(DicomTag tag, DicomVR vr, byte[] offsetTable, IReadOnlyList<byte[]> fragments) : base(tag, vr, [])
+        {
+            OffsetTable = offsetTable;
+            Fragments = fragments;
+        }
+
+        public byte[] OffsetTable { get; }
+        public IReadOnlyList<byte[]> Fragments { get; }
+
+        // The compressed bytes of one frame: all fragments for a single frame, one fragment per frame when the counts
+        // match, else the fragments the basic offset table places in the frame (offsets count each item's 8-byte header).
+        public byte[] Frame(int frame, int frameCount)
+        {
+            if (frameCount == 1)
+            {
+                return Fragments.SelectMany(fragment => fragment).ToArray();
+            }
+            if (Fragments.Count == frameCount)
+            {
+                return Fragments[frame];
+            }
+            var offsets = Enumerable.Range(0, OffsetTable.Length / 4).Select(i => (long)BinaryPrimitives.ReadUInt32LittleEndian(OffsetTable.AsSpan(4 * i))).ToList();
+            if (offsets.Count != frameCount)
+            {
+                throw new InvalidOperationException(
+                    $"{Fragments.Count} fragments for {frameCount} frames and {offsets.Count} basic offset table entries: the fragments of frame {frame} cannot be told.");
+            }
+            long start = offsets[frame], end = frame + 1 < frameCount ? offsets[frame + 1] : long.MaxValue, position = 0;
+            var bytes = new List<byte>();
+            foreach (var fragment in Fragments)
+            {
+                if (position >= start && position < end)
+                {
+                    bytes.AddRange(fragment);
+                }
+                position += 8 + fragment.Length;
+            }
+            return bytes.ToArray();
+        }
     }
 }

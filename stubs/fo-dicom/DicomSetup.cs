@@ -1,5 +1,6 @@
 // Stand-in for fo-dicom 5 (FellowOakDicom), which no package registry here serves.
-// Only the setup calls Program.cs makes; there is no codec and no image manager behind them.
+// Only the setup calls Program.cs makes; no image manager and no transcoder stand behind them (DicomPixelData decodes
+// compressed frames itself, DicomCodecs.cs).
 using Microsoft.Extensions.DependencyInjection;
 
 namespace FellowOakDicom
@@ -44,7 +45,7 @@ namespace FellowOakDicom.Imaging
 
 namespace FellowOakDicom.Imaging.NativeCodec
 {
-    /// <summary>Stand-in: no native codecs; encapsulated pixel data is refused by DicomPixelData.</summary>
+    /// <summary>Stand-in: no native codecs; DicomPixelData decodes compressed frames through managed packages (DicomCodecs.cs).</summary>
     public sealed class NativeTranscoderManager
     {
     }
