@@ -1,10 +1,12 @@
 // Writes small DICOM Part 10 files byte by byte for tests (explicit or implicit VR little endian, optional
-// undefined-length sequence, optional encapsulated pixel data). Independent of FellowOakDicom on purpose.
+// undefined-length sequence, optional encapsulated pixel data: RLE Lossless coded here, 8-bit JPEG Baseline through
+// Sdcb.SimdCodecs.Jpeg, any other syntax holding the raw bytes). Independent of FellowOakDicom on purpose.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
+using Sdcb.SimdCodecs.Jpeg;
 
 namespace EZ_DicomWatch.Tests.Support;
 
@@ -145,8 +147,15 @@ public static class TestDicom
         {
             Header(ds, true, 0x7FE00010, "OB", uint.MaxValue);
             Header(ds, false, 0xFFFEE000, "", 0);
-            Header(ds, false, 0xFFFEE000, "", (uint)pixelBytes.Length);
-            ds.Write(pixelBytes);
+            byte[] fragment = spec.EncapsulatedTransferSyntax switch
+            {
+                "1.2.840.10008.1.2.5" => Rle(pixelBytes[..(pixels.Length * spec.BitsAllocated / 8)], spec.BitsAllocated / 8),
+                "1.2.840.10008.1.2.4.50" => JpegEncoder.Encode(pixelBytes, spec.Columns, spec.Rows, 1, new JpegEncodeOptions { Quality = 100 }),
+                _ => pixelBytes
+            };
+            fragment = fragment.Length % 2 == 0 ? fragment : [.. fragment, 0];
+            Header(ds, false, 0xFFFEE000, "", (uint)fragment.Length);
+            ds.Write(fragment);
             Header(ds, false, 0xFFFEE0DD, "", 0);
         }
 
@@ -179,6 +188,39 @@ public static class TestDicom
             paths.Add(Write(Path.Combine(directory, $"slice_{i:D3}.dcm"), spec));
         }
         return paths;
+    }
+
+    // PS3.5 G.3: a 64-byte header, then one PackBits segment per byte of a sample, most significant byte first.
+    private static byte[] Rle(byte[] pixels, int bytesPerSample)
+    {
+        var segments = new List<byte[]>();
+        for (int b = bytesPerSample - 1; b >= 0; b--)
+        {
+            var plane = pixels.Where((_, i) => i % bytesPerSample == b).ToArray();
+            var segment = new List<byte>();
+            for (int i = 0; i < plane.Length;)
+            {
+                int run = 1, literal = 1;
+                while (i + run < plane.Length && run < 128 && plane[i + run] == plane[i])
+                {
+                    run++;
+                }
+                while (run == 1 && i + literal < plane.Length && literal < 128 && (i + literal + 1 == plane.Length || plane[i + literal] != plane[i + literal + 1]))
+                {
+                    literal++;
+                }
+                segment.AddRange(run > 1 ? [(byte)(1 - run), plane[i]] : [(byte)(literal - 1), .. plane.AsSpan(i, literal)]);
+                i += run > 1 ? run : literal;
+            }
+            segments.Add(segment.Count % 2 == 0 ? [.. segment] : [.. segment, 0x80]);
+        }
+        var header = new byte[64];
+        BinaryPrimitives.WriteInt32LittleEndian(header, segments.Count);
+        for (int k = 0, offset = 64; k < segments.Count; offset += segments[k++].Length)
+        {
+            BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(4 + 4 * k), offset);
+        }
+        return [.. header, .. segments.SelectMany(segment => segment)];
     }
 
     private static byte[] Text(string value, string vr)
