@@ -24,12 +24,13 @@ public sealed class ArchiveTests
 
         var seen = new List<JsonElement>();
         var note = await ReceiveUntilAsync(socket, seen, "new_study");
-        await ReceiveUntilAsync(socket, seen, "heartbeat");
+        var heartbeat = await ReceiveUntilAsync(socket, seen, "heartbeat");
         Assert.Single(seen, m => m.GetProperty("eventType").GetString() == "new_study");
 
         var uid = spec.StudyInstanceUid;
         Assert.Equal(uid, note.GetProperty("studyInstanceUid").GetString());
         Assert.Equal("诊所A", note.GetProperty("serviceName").GetString());
+        Assert.Equal("诊所A", heartbeat.GetProperty("serviceName").GetString());
         Assert.Equal("WANG WU", note.GetProperty("displayPatientName").GetString());
         Assert.Equal("2024-03-15", note.GetProperty("displayStudyDate").GetString());
         Assert.Equal(5, note.GetProperty("instanceCount").GetInt32());
