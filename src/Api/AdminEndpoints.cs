@@ -97,7 +97,7 @@ public static class AdminEndpoints
         var token = settingsService.GetEffectiveOptions().AdminApiToken;
         if (string.IsNullOrWhiteSpace(token))
         {
-            return true;
+            return false; // 未配置 AdminApiToken 时管理接口关闭
         }
 
         return context.Request.Headers.TryGetValue("X-Admin-Token", out var provided) &&

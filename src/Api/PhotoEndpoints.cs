@@ -42,7 +42,7 @@ public static class PhotoEndpoints
                 if (!photoExportService.IsPlanarPhotoExportEnabled)
                 {
                     return Results.Json(
-                        new { enabled = true, error = "平面片照片导出已关闭（EnablePlanarPhotoExport=false）。" },
+                        new { enabled = false, error = "平面片照片导出已关闭（EnablePlanarPhotoExport=false）。" },
                         JsonOptions,
                         statusCode: StatusCodes.Status409Conflict);
                 }
@@ -59,7 +59,7 @@ public static class PhotoEndpoints
             if (!photoExportService.IsPanoramicExportEnabled)
             {
                 return Results.Json(
-                    new { enabled = true, error = "全景片导出已暂停（EnablePanoramicExport=false）。代码已保留，配置改为 true 可恢复。" },
+                    new { enabled = false, error = "全景片导出已暂停（EnablePanoramicExport=false）。代码已保留，配置改为 true 可恢复。" },
                     JsonOptions,
                     statusCode: StatusCodes.Status409Conflict);
             }
@@ -80,7 +80,7 @@ public static class PhotoEndpoints
             if (!photoExportService.IsPanoramicExportEnabled)
             {
                 return Results.Json(
-                    new { enabled = true, error = "全景片导出已暂停（EnablePanoramicExport=false）。代码已保留，配置改为 true 可恢复。" },
+                    new { enabled = false, error = "全景片导出已暂停（EnablePanoramicExport=false）。代码已保留，配置改为 true 可恢复。" },
                     JsonOptions,
                     statusCode: StatusCodes.Status409Conflict);
             }

@@ -22,7 +22,7 @@ public static class SettingsEndpoints
             {
                 appDataDirectory = snapshot.AppDataDirectory,
                 watchDirectories = snapshot.WatchDirectories,
-                manualWatchDirectories = watch.AutoDirectories.Select(r => r.MonitorPath).ToArray(),
+                manualWatchDirectories = watch.ManualDirectories,
                 effectiveWatchDirectories = watch.EffectiveDirectories,
                 archiveDirectory = snapshot.ArchiveDirectory,
                 photoExportDirectory = snapshot.PhotoExportDirectory,

@@ -34,7 +34,7 @@ public static class StudyEndpoints
                 StudyDateFrom = studyDateFrom,
                 StudyDateTo = studyDateTo,
                 Page = page,
-                PageSize = pageSize
+                PageSize = Math.Clamp(pageSize, 1, 100)
             };
 
             var result = await database.QueryStudiesAsync(filter);

@@ -83,10 +83,22 @@ public static class VolumeEndpoints
         var parts = range.Split('-', 2);
         if (parts.Length != 2) return false;
 
+        if (string.IsNullOrEmpty(parts[0]))
+        {
+            // 后缀范围 bytes=-N：最后 N 个字节
+            if (!long.TryParse(parts[1], out var suffixLength) || suffixLength <= 0) return false;
+            start = Math.Max(0, totalLength - suffixLength);
+            end = totalLength - 1;
+            return true;
+        }
+
         if (!long.TryParse(parts[0], out start)) start = 0;
         if (string.IsNullOrEmpty(parts[1]))
             end = totalLength - 1;
         else if (!long.TryParse(parts[1], out end)) return false;
+
+        // 起点超出文件或终点在起点之前：不按范围返回，改为返回整个文件
+        if (start >= totalLength || end < start) return false;
 
         start = Math.Clamp(start, 0, totalLength - 1);
         end = Math.Clamp(end, start, totalLength - 1);

@@ -80,10 +80,10 @@ public sealed class SettingsService
 
     private void PersistUserSettingsSilent()
     {
-        UserSettings snap;
+        // 读取、写文件与替换在同一把锁内：并发保存不会互相覆盖对方的修改
         lock (_sync)
         {
-            snap = new UserSettings
+            var snap = new UserSettings
             {
                 AppDataDirectory = _userSettings.AppDataDirectory,
                 WatchDirectories = _userSettings.WatchDirectories.ToArray(),
@@ -96,14 +96,11 @@ public sealed class SettingsService
                 AutoStartEnabled = _userSettings.AutoStartEnabled,
                 InitialDirectoryScanCompleted = _userSettings.InitialDirectoryScanCompleted
             };
-        }
 
-        var normalized = NormalizeUserSettings(snap);
-        var userSettingsFile = ResolveUserSettingsFile();
-        EnsureDirectory(Path.GetDirectoryName(userSettingsFile)!);
-        File.WriteAllText(userSettingsFile, JsonSerializer.Serialize(normalized, JsonOptions));
-        lock (_sync)
-        {
+            var normalized = NormalizeUserSettings(snap);
+            var userSettingsFile = ResolveUserSettingsFile();
+            EnsureDirectory(Path.GetDirectoryName(userSettingsFile)!);
+            File.WriteAllText(userSettingsFile, JsonSerializer.Serialize(normalized, JsonOptions));
             _userSettings = normalized;
         }
     }
@@ -250,15 +247,12 @@ public sealed class SettingsService
                 settings.AutoStartPromptCompleted = true;
                 settings.AutoStartEnabled = _userSettings.AutoStartEnabled;
             }
-        }
 
-        var normalized = NormalizeUserSettings(settings);
-        EnsureDirectories(normalized);
-        var userSettingsFile = ResolveUserSettingsFile();
-        EnsureDirectory(Path.GetDirectoryName(userSettingsFile)!);
-        File.WriteAllText(userSettingsFile, JsonSerializer.Serialize(normalized, JsonOptions));
-        lock (_sync)
-        {
+            var normalized = NormalizeUserSettings(settings);
+            EnsureDirectories(normalized);
+            var userSettingsFile = ResolveUserSettingsFile();
+            EnsureDirectory(Path.GetDirectoryName(userSettingsFile)!);
+            File.WriteAllText(userSettingsFile, JsonSerializer.Serialize(normalized, JsonOptions));
             _userSettings = normalized;
         }
 
@@ -288,6 +282,7 @@ public sealed class SettingsService
                 changed = true;
             }
 
+            var previousAppData = _userSettings.AppDataDirectory;
             if (!string.Equals(_userSettings.AppDataDirectory, currentAppData, StringComparison.OrdinalIgnoreCase))
             {
                 _userSettings.AppDataDirectory = currentAppData;
@@ -314,12 +309,13 @@ public sealed class SettingsService
                 }
             }
 
-            if (!IsUnderRoot(archive, currentAppData))
+            // 只把原先位于旧数据目录下的归档/照片目录随数据目录迁移；用户另选的目录保持不变
+            if (!IsUnderRoot(archive, currentAppData) && IsUnderRoot(archive, previousAppData))
             {
                 archive = Path.Combine(currentAppData, "Archive");
             }
 
-            if (!IsUnderRoot(photo, currentAppData))
+            if (!IsUnderRoot(photo, currentAppData) && IsUnderRoot(photo, previousAppData))
             {
                 photo = Path.Combine(currentAppData, "PhotoExport");
             }
@@ -439,6 +435,8 @@ public sealed class SettingsService
         }
         catch
         {
+            // 读不出的设置文件先留副本（user-settings.json.bak），再写入默认值，用户配置不会丢失
+            File.Copy(userSettingsFile, userSettingsFile + ".bak", overwrite: true);
             Save(_userSettings);
         }
     }
@@ -490,7 +488,7 @@ public sealed class SettingsService
             ArchiveDirectory = archiveDirectory,
             PhotoExportDirectory = photoExportDirectory,
             DatabasePath = Path.Combine(appDataDirectory, "ez_dicomwatch.db"),
-            UserSettingsFile = Path.Combine(GetDefaultAppDataDirectory(), "user-settings.json")
+            UserSettingsFile = ResolveUserSettingsFile()
         };
     }
 
@@ -547,7 +545,8 @@ public sealed class SettingsService
 
     private static string NormalizeDirectory(string path)
     {
-        return Path.GetFullPath(path.Trim().TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        // 磁盘根（C:\、/）保留结尾分隔符，否则 C: 会被解析为该盘的当前目录
+        return Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
     }
 
     private static void EnsureDirectory(string path)

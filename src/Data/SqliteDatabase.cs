@@ -602,7 +602,7 @@ public sealed class SqliteDatabase : IDisposable
             var total = Convert.ToInt32(await countCommand.ExecuteScalarAsync(cancellationToken));
 
             var page = Math.Max(1, filter.Page);
-            var pageSize = Math.Clamp(filter.PageSize, 1, 100);
+            var pageSize = Math.Max(1, filter.PageSize); // 客户端每页上限由 /api/studies 限定，内部调用按所需条数查询
             var offset = (page - 1) * pageSize;
 
             await using var queryCommand = connection.CreateCommand();
@@ -801,7 +801,7 @@ public sealed class SqliteDatabase : IDisposable
                     IEnumerable<string> files;
                     try
                     {
-                        files = Directory.EnumerateFiles(dir, $"*{ext}", SearchOption.AllDirectories);
+                        files = Directory.EnumerateFiles(dir, $"*{ext}", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                     }
                     catch
                     {
@@ -1006,6 +1006,7 @@ public sealed class SqliteDatabase : IDisposable
             var now = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
             await using var connection = OpenConnection();
             await using var command = connection.CreateCommand();
+            // enable 只在首次发现时写入：重新扫描保留用户对已有目录的启用/停用选择
             command.CommandText = """
                 INSERT INTO ct_monitor_dir (
                     software_name, software_type, monitor_path, detect_method, enable,
@@ -1015,7 +1016,6 @@ public sealed class SqliteDatabase : IDisposable
                     software_name = excluded.software_name,
                     software_type = excluded.software_type,
                     detect_method = excluded.detect_method,
-                    enable = excluded.enable,
                     status = excluded.status,
                     source_file = COALESCE(excluded.source_file, ct_monitor_dir.source_file),
                     last_dcm_count = excluded.last_dcm_count,

@@ -43,6 +43,9 @@ public sealed class NativeDirectoryWatcher : IDisposable
         nint lpOverlapped,
         nint lpCompletionRoutine);
 
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CancelIoEx(SafeHandle hFile, nint lpOverlapped);
+
     public event EventHandler<string>? FileChanged;
 
     public NativeDirectoryWatcher(ILogger<NativeDirectoryWatcher> logger)
@@ -111,7 +114,10 @@ public sealed class NativeDirectoryWatcher : IDisposable
                 continue;
             }
 
-            ParseNotifications(directory, buffer);
+            if (bytesReturned > 0) // 0 字节：缓冲区溢出，本次变更已丢失（由定时扫描补上），不能重读旧内容
+            {
+                ParseNotifications(directory, buffer);
+            }
         }
     }
 
@@ -151,7 +157,7 @@ public sealed class NativeDirectoryWatcher : IDisposable
             FILE_SHARE_READ | FILE_SHARE_WRITE | FILE_SHARE_DELETE,
             IntPtr.Zero,
             OPEN_EXISTING,
-            FILE_FLAG_BACKUP_SEMANTICS | FILE_FLAG_OVERLAPPED,
+            FILE_FLAG_BACKUP_SEMANTICS, // 同步读取：不带 FILE_FLAG_OVERLAPPED
             IntPtr.Zero);
 
         return new SafeFileHandle(handle, true);
@@ -170,6 +176,7 @@ public sealed class NativeDirectoryWatcher : IDisposable
         foreach (var (_, _, cts, handle) in toStop)
         {
             cts.Cancel();
+            CancelIoEx(handle, IntPtr.Zero); // 唤醒阻塞中的 ReadDirectoryChangesW，句柄才能关闭
             handle.Dispose();
         }
 

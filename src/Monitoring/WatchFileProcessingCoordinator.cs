@@ -16,9 +16,18 @@ public sealed class WatchFileProcessingCoordinator
 
     public async Task<IDisposable> AcquireFileLockAsync(string filePath, CancellationToken cancellationToken = default)
     {
-        var fileLock = _fileLocks.GetOrAdd(filePath, _ => new SemaphoreSlim(1, 1));
-        await fileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        return new Releaser(fileLock);
+        while (true)
+        {
+            var fileLock = _fileLocks.GetOrAdd(filePath, _ => new SemaphoreSlim(1, 1));
+            await fileLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            if (_fileLocks.TryGetValue(filePath, out var current) && current == fileLock)
+            {
+                // 释放时移出字典，路径锁不会随处理过的文件数无限增长
+                return new Releaser(fileLock, () => _fileLocks.TryRemove(KeyValuePair.Create(filePath, fileLock)));
+            }
+
+            fileLock.Release(); // 该锁已被上一持有者移除，换用新锁
+        }
     }
 
     public bool TryMarkStudyNotified(string studyInstanceUid)
@@ -34,14 +43,17 @@ public sealed class WatchFileProcessingCoordinator
     private sealed class Releaser : IDisposable
     {
         private readonly SemaphoreSlim _semaphore;
+        private readonly Action? _onRelease;
 
-        public Releaser(SemaphoreSlim semaphore)
+        public Releaser(SemaphoreSlim semaphore, Action? onRelease = null)
         {
             _semaphore = semaphore;
+            _onRelease = onRelease;
         }
 
         public void Dispose()
         {
+            _onRelease?.Invoke();
             _semaphore.Release();
         }
     }

@@ -33,10 +33,12 @@ public static class NotificationBuilder
             .ToList();
     }
 
-    /// <summary>照片清单中某类文件（panoramic_cpr / panoramic_raw_npy）的下载地址；没有时为空。</summary>
-    public static string FindPhotoUrl(StudyPhotoManifest? photoManifest, string fileType)
+    /// <summary>照片清单中某类文件（panoramic_cpr / panoramic_raw_npy）的下载地址（缺省时按文件名拼出）；没有时为空。</summary>
+    public static string FindPhotoUrl(string studyInstanceUid, StudyPhotoManifest? photoManifest, string fileType)
     {
-        return photoManifest?.Photos?.FirstOrDefault(p => p.FileType == fileType)?.DownloadUrl ?? string.Empty;
+        var photo = photoManifest?.Photos?.FirstOrDefault(p => p.FileType == fileType);
+        return photo is null ? string.Empty
+            : string.IsNullOrWhiteSpace(photo.DownloadUrl) ? $"/api/studies/{studyInstanceUid}/photos/{photo.FileName}" : photo.DownloadUrl;
     }
 
     public static StudyNotification BuildStudyNotification(
@@ -80,8 +82,8 @@ public static class NotificationBuilder
             PanoramicSource = photoManifest?.PanoramicSource ?? string.Empty,
             PanoramicReady = photoManifest?.PanoramicReady ?? false,
             PreviewUrl = photoUrls.Count > 0 ? photoUrls[0] : previewUrl ?? string.Empty,
-            PanoramicCprUrl = FindPhotoUrl(photoManifest, "panoramic_cpr"),
-            PanoramicRawNpyUrl = FindPhotoUrl(photoManifest, "panoramic_raw_npy"),
+            PanoramicCprUrl = FindPhotoUrl(uid, photoManifest, "panoramic_cpr"),
+            PanoramicRawNpyUrl = FindPhotoUrl(uid, photoManifest, "panoramic_raw_npy"),
             TimestampUtc = DateTime.UtcNow
         };
     }

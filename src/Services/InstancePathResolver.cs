@@ -92,6 +92,11 @@ public sealed class InstancePathResolver
             _logger.LogInformation("已解压归档 DICOM 供读取: {Path}", cachePath);
             return cachePath;
         }
+        catch (OperationCanceledException)
+        {
+            FileDeletionHelper.DeleteFileWithRetry(tempPath, 3);
+            throw;
+        }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             FileDeletionHelper.DeleteFileWithRetry(tempPath, 3);

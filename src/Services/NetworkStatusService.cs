@@ -133,7 +133,7 @@ public sealed class NetworkStatusService
     internal static IReadOnlyList<string> GetClientIpAddresses(IPAddress bindAddress) =>
         IsAnyAddress(bindAddress) ? GetDistinctNetworkConnectIps(int.MaxValue) : new[] { bindAddress.ToString() };
 
-    internal static string BuildBaseUrl(string ip, int port) => $"http://{ip}:{port}";
+    internal static string BuildBaseUrl(string ip, int port) => ip.Contains(':') ? $"http://[{ip}]:{port}" : $"http://{ip}:{port}";
 
     private static bool CanConnect(IPAddress address, int port)
     {

@@ -137,8 +137,8 @@ public sealed class StudyArchiveService
             PanoramicSource = photoManifest?.PanoramicSource ?? string.Empty,
             PanoramicReady = photoManifest?.PanoramicReady ?? false,
             PreviewUrl = photoUrls.Count > 0 ? photoUrls[0] : string.Empty,
-            PanoramicCprUrl = NotificationBuilder.FindPhotoUrl(photoManifest, "panoramic_cpr"),
-            PanoramicRawNpyUrl = NotificationBuilder.FindPhotoUrl(photoManifest, "panoramic_raw_npy"),
+            PanoramicCprUrl = NotificationBuilder.FindPhotoUrl(studyInstanceUid, photoManifest, "panoramic_cpr"),
+            PanoramicRawNpyUrl = NotificationBuilder.FindPhotoUrl(studyInstanceUid, photoManifest, "panoramic_raw_npy"),
             Files = files
         };
     }

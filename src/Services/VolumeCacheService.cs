@@ -142,8 +142,10 @@ public sealed class VolumeCacheService
             var options = _settingsService.GetEffectiveOptions();
             var result = CbctVolumePreprocessor.BuildVolume(instancePaths, downsampleFactor, options.ParallelVolumeBuild);
 
+            // .bin 写完后再整体换入 .json：锁外的磁盘检查只会看到完整的元数据
             await File.WriteAllBytesAsync(paths.BinPath, result.BinData, cancellationToken);
-            await File.WriteAllTextAsync(paths.JsonPath, result.MetadataJson, cancellationToken);
+            await File.WriteAllTextAsync(paths.JsonPath + ".tmp", result.MetadataJson, cancellationToken);
+            File.Move(paths.JsonPath + ".tmp", paths.JsonPath, overwrite: true);
 
             _memoryCache[cacheKey] = new CachedVolumeEntry
             {

@@ -86,7 +86,7 @@ public sealed class VolumeConversionBenchmarkService
         }
 
         var outDir = writeOutput
-            ? Path.Combine(_settingsService.ResolveArchiveDirectory(), "_benchmark", Sanitize(Path.GetFileName(directory)))
+            ? Path.Combine(_settingsService.ResolveArchiveDirectory(), "_benchmark", Sanitize(Path.GetFileName(directory.TrimEnd(Path.DirectorySeparatorChar))))
             : null;
 
         return BenchmarkPaths(

@@ -10,6 +10,9 @@ namespace EZ_DicomWatch.Services;
 /// <summary>监控目录完整性与重复拷贝排查。</summary>
 public sealed class WatchDirectoryIntegrityService
 {
+    // 递归统计时跳过无权访问的子目录，不让整个报告失败
+    private static readonly EnumerationOptions RecursiveOptions = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+
     private readonly SettingsService _settingsService;
     private readonly EffectiveWatchDirectoryProvider _watchDirectoryProvider;
     private readonly SqliteDatabase _database;
@@ -45,14 +48,21 @@ public sealed class WatchDirectoryIntegrityService
             totals.Add(entry);
         }
 
-        var studyPage = await _database.QueryStudiesAsync(
-            new StudyQueryFilter { Page = 1, PageSize = 1000 },
-            cancellationToken).ConfigureAwait(false);
         var uniqueInstances = 0;
-        foreach (var st in studyPage.Items)
+        PagedResult<StudyRecord> studyPage;
+        var page = 1;
+        do
         {
-            uniqueInstances += st.InstanceCount;
+            // 逐页累计全部 Study，不止第一页
+            studyPage = await _database.QueryStudiesAsync(
+                new StudyQueryFilter { Page = page++, PageSize = 1000 },
+                cancellationToken).ConfigureAwait(false);
+            foreach (var st in studyPage.Items)
+            {
+                uniqueInstances += st.InstanceCount;
+            }
         }
+        while (studyPage.Items.Count > 0 && (page - 1) * studyPage.PageSize < studyPage.TotalCount);
 
         totals.UniqueStudyCount = studyPage.TotalCount;
         totals.UniqueInstanceCount = uniqueInstances;
@@ -94,7 +104,7 @@ public sealed class WatchDirectoryIntegrityService
         // 统计每个子目录的 DICOM 文件数，识别 dicom、dicom-1 这类重复同级目录
         foreach (var subDir in Directory.EnumerateDirectories(directory))
         {
-            var subCount = Directory.EnumerateFiles(subDir, "*.*", SearchOption.AllDirectories)
+            var subCount = Directory.EnumerateFiles(subDir, "*.*", RecursiveOptions)
                 .Count(DicomFileValidator.IsLikelyDicomPath);
             if (subCount > 0)
             {
@@ -127,7 +137,7 @@ public sealed class WatchDirectoryIntegrityService
                 "极可能是同一 Study 的重复拷贝，建议只保留一份");
         }
 
-        foreach (var filePath in Directory.EnumerateFiles(directory, "*.*", SearchOption.AllDirectories))
+        foreach (var filePath in Directory.EnumerateFiles(directory, "*.*", RecursiveOptions))
         {
             if (!DicomFileValidator.IsLikelyDicomPath(filePath))
             {

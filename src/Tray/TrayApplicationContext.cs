@@ -289,15 +289,22 @@ public sealed class TrayApplicationContext : ApplicationContext
 
     private static void OpenDirectory(string directory)
     {
-        if (!Directory.Exists(directory))
+        try
         {
-            Directory.CreateDirectory(directory);
-        }
+            if (!Directory.Exists(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
 
-        Process.Start(new ProcessStartInfo(directory)
+            Process.Start(new ProcessStartInfo(directory)
+            {
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
         {
-            UseShellExecute = true
-        });
+            MessageBox.Show("无法打开目录：" + directory + "\n" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
     }
 
     private async void ResetAllData()

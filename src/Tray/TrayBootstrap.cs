@@ -263,18 +263,22 @@ public static class TrayBootstrap
         splash.SetStatus("启用监控…");
         Application.DoEvents();
 
+        var monitoringEnabled = true;
         try
         {
             var ingestGate = host.Services.GetRequiredService<WatchIngestGate>();
             var database = host.Services.GetRequiredService<EZ_DicomWatch.Data.SqliteDatabase>();
             ingestGate.CompleteStartupAsync(database, watchDirs).GetAwaiter().GetResult();
         }
-        catch
+        catch (Exception ex)
         {
-            // ignored
+            monitoringEnabled = false;
+            splash.Hide();
+            MessageBox.Show("启用监控失败：" + ex.Message, "EZ-DicomWatch", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            splash.Show();
         }
 
-        splash.SetStatus("启动成功");
+        splash.SetStatus(monitoringEnabled ? "启动成功" : "启用监控失败");
         splash.StopMarquee();
         Application.DoEvents();
         Thread.Sleep(watchDirs.Length > 0 ? 900 : 500);

@@ -82,6 +82,10 @@ public sealed class ArchiveTests
         }
 
         Assert.Equal(HttpStatusCode.BadRequest, (await service.Http.GetAsync($"/api/studies/{uid}/dicom.zip?compression=bogus")).StatusCode);
+
+        // 未配置 AdminApiToken：清空接口对任何令牌都关闭
+        Assert.Equal(HttpStatusCode.Unauthorized, (await ResetAsync(service, "any")).StatusCode);
+        Assert.Equal(1, await StudyCountAsync(service));
         Assert.Equal(HttpStatusCode.NotFound, (await service.Http.GetAsync("/api/studies/1.2.3.4/dicom.zip")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await service.Http.GetAsync("/api/studies/1.2.3.4/file-manifest")).StatusCode);
     }

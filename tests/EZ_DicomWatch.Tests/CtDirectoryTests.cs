@@ -57,6 +57,8 @@ public sealed class CtDirectoryTests
         }
 
         Assert.DoesNotContain(ctFolder, await EffectiveAsync(service));
+        (await service.Http.PostAsync("/api/ct-directories/rescan", null)).Dispose(); // 重新扫描保留停用选择
+        Assert.DoesNotContain(ctFolder, await EffectiveAsync(service));
         using (var enable = await service.Http.PostAsync($"/api/ct-directories/{id}/enable", null))
         {
             Assert.Equal(HttpStatusCode.OK, enable.StatusCode);

@@ -22,7 +22,8 @@ public sealed class ImageVolumeFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Service = await ServiceProcess.StartAsync();
+        Service = await ServiceProcess.StartAsync(null, "--EZDicomWatch:AdminApiToken=bench");
+        Service.Http.DefaultRequestHeaders.Add("X-Admin-Token", "bench");
         var series = TestDicom.NewUid();
         for (var z = 0; z < 4; z++)
         {
@@ -113,6 +114,19 @@ public sealed class ImageVolumeTests : IClassFixture<ImageVolumeFixture>
         Assert.Equal(HttpStatusCode.PartialContent, partial.StatusCode);
         Assert.Equal("bytes 100-139/256", partial.Content.Headers.ContentRange!.ToString());
         Assert.Equal(bin[100..140], await partial.Content.ReadAsByteArrayAsync());
+
+        using var suffixRequest = new HttpRequestMessage(HttpMethod.Get, $"{study}/volume.bin?downsample=2");
+        suffixRequest.Headers.Range = new RangeHeaderValue(null, 40);
+        using var suffix = await _http.SendAsync(suffixRequest);
+        Assert.Equal("bytes 216-255/256", suffix.Content.Headers.ContentRange!.ToString());
+        Assert.Equal(bin[216..], await suffix.Content.ReadAsByteArrayAsync());
+
+        // 起点已到文件末尾（续传一个已下完的文件）：返回整个文件，而不是最后一个字节
+        using var pastEndRequest = new HttpRequestMessage(HttpMethod.Get, $"{study}/volume.bin?downsample=2");
+        pastEndRequest.Headers.Range = new RangeHeaderValue(256, null);
+        using var pastEnd = await _http.SendAsync(pastEndRequest);
+        Assert.Equal(HttpStatusCode.OK, pastEnd.StatusCode);
+        Assert.Equal(bin, await pastEnd.Content.ReadAsByteArrayAsync());
 
         foreach (var path in new[] { "volume.bin", "volume.json" })
         {

@@ -68,6 +68,18 @@ public sealed class IngestTests
         Assert.Equal(1, entry.GetProperty("readyFiles").GetInt32());
         Assert.Equal(1, entry.GetProperty("invalidFiles").GetInt32());
         Assert.StartsWith("x.dcm: ", Assert.Single(entry.GetProperty("sampleIssues").EnumerateArray()).GetString());
+
+        // 超过一页（100 条）的 Study：唯一切片数按全部 Study 统计
+        for (var i = 0; i < 100; i++)
+        {
+            TestDicom.Write(Path.Combine(service.WatchDirectory, $"m{i}.dcm"), new ImageSpec());
+        }
+
+        Assert.True(await ServiceProcess.EventuallyAsync(async () =>
+            (await GetJsonAsync(service, "/api/studies"))?.GetProperty("totalCount").GetInt32() == 101, Timeout), service.Output);
+        var totals = (await GetJsonAsync(service, "/api/watch/integrity"))!.Value.GetProperty("totals");
+        Assert.Equal(101, totals.GetProperty("uniqueInstanceCount").GetInt32());
+        Assert.Equal(101, (await GetJsonAsync(service, "/api/media/info-list?category=ct"))!.Value.GetProperty("totalCount").GetInt32());
     }
 
     [Fact]
