@@ -31,7 +31,7 @@ namespace EZ_DicomWatch
                     .RegisterServices(s => s
                         .AddFellowOakDicom()
                         .AddTranscoderManager<NativeTranscoderManager>()
-                        .AddImageManager<FellowOakDicom.Imaging.ImageSharpImageManager>())
+                        .AddImageManager<ImageSharpImageManager>())
                     .Build();
 
 #if WINDOWS

@@ -24,7 +24,7 @@ public static class InstanceEndpoints
             string sopUID,
             SqliteDatabase database,
             InstancePathResolver pathResolver,
-            Dicom.DicomMetadataExtractor extractor) =>
+            DicomMetadataExtractor extractor) =>
         {
             var instance = await database.GetInstanceAsync(sopUID);
             if (instance == null)
@@ -63,7 +63,7 @@ public static class InstanceEndpoints
             }
 
             return format.Equals("png", StringComparison.OrdinalIgnoreCase)
-                ? Results.File(PixelDataExporter.ExportPngPixelData(path, windowCenter, windowWidth), "image/png")
+                ? Results.File(PixelDataExporter.ExportJpegPixelData(path, windowCenter, windowWidth), "image/png")
                 : Results.File(PixelDataExporter.ExportRawPixelData(path), "application/octet-stream");
         });
 

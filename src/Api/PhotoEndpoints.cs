@@ -73,7 +73,7 @@ public static class PhotoEndpoints
         group.MapPost("/{studyUID}/export-panoramic", async (
             string studyUID,
             StudyPhotoExportService photoExportService,
-            Microsoft.AspNetCore.Http.HttpRequest request,
+            HttpRequest request,
             CancellationToken cancellationToken,
             [Microsoft.AspNetCore.Mvc.FromQuery] string projection = "opg") =>
         {

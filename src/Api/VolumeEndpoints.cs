@@ -1,4 +1,3 @@
-using EZ_DicomWatch.Data.Models;
 using EZ_DicomWatch.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;

@@ -7,7 +7,6 @@ using EZ_DicomWatch.Monitoring;
 using EZ_DicomWatch.Notifications;
 using EZ_DicomWatch.Services;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.WebSockets;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -20,7 +19,7 @@ public static class EzDicomWatchHost
     {
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(args);
 
-        builder.Services.Configure<EzDicomWatchOptions>(builder.Configuration.GetSection("EZDicomWatch"));
+        builder.Services.Configure<EzDicomWatchOptions>(builder.Configuration.GetSection(EzDicomWatchOptions.SectionName));
         builder.Services.AddSingleton<SettingsService>();
         builder.Services.AddSingleton<RuntimeOptionsProvider>();
         builder.Services.AddSingleton<Microsoft.Extensions.Options.IOptions<EzDicomWatchOptions>>(
@@ -110,7 +109,6 @@ public static class EzDicomWatchHost
             webBuilder.Services.AddSingleton(_services.GetRequiredService<NetworkStatusService>());
             webBuilder.Services.AddSingleton(_services.GetRequiredService<WebSocketNotificationService>());
             webBuilder.Services.AddSingleton(_services.GetRequiredService<DataResetService>());
-            webBuilder.Services.AddSingleton(_services.GetRequiredService<SettingsService>());
             webBuilder.Services.AddSingleton(_services.GetRequiredService<WatchDirectoryIntegrityService>());
             webBuilder.Services.AddSingleton(_services.GetRequiredService<FileStabilityChecker>());
             webBuilder.Services.AddSingleton(_services.GetRequiredService<CtMonitorDirectoryService>());
