@@ -1,7 +1,6 @@
 using System.Text.Json;
 using EZ_DicomWatch.Services;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Options;
 
 namespace EZ_DicomWatch.Configuration;
 
@@ -13,7 +12,7 @@ public sealed class SettingsService
 
     public SettingsService(IConfiguration configuration)
     {
-        _defaults = configuration.GetSection("EZDicomWatch").Get<EzDicomWatchOptions>() ?? new EzDicomWatchOptions();
+        _defaults = configuration.GetSection(EzDicomWatchOptions.SectionName).Get<EzDicomWatchOptions>() ?? new EzDicomWatchOptions();
         _userSettings = CreateDefaultUserSettings();
         Load();
         MigrateStorageOffSystemDriveIfNeeded();
@@ -507,7 +506,7 @@ public sealed class SettingsService
             ServerAccessDisplayName = ServerAccessRoles.GetDisplayName(settings.ServerAccessRole),
             MdnsServiceType = _defaults.MdnsServiceType,
             DatabasePath = snapshot.DatabasePath,
-            ArchiveMode = string.IsNullOrWhiteSpace(_defaults.ArchiveMode) ? "volume_binary" : _defaults.ArchiveMode,
+            ArchiveMode = string.IsNullOrWhiteSpace(_defaults.ArchiveMode) ? EzDicomWatchOptions.ArchiveModeVolumeBinary : _defaults.ArchiveMode,
             ArchiveDebounceSeconds = _defaults.ArchiveDebounceSeconds > 0 ? _defaults.ArchiveDebounceSeconds : 2,
             DefaultVolumeDownsample = _defaults.DefaultVolumeDownsample > 0 ? _defaults.DefaultVolumeDownsample : 2,
             CompressArchiveDicom = _defaults.CompressArchiveDicom,

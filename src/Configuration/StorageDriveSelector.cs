@@ -38,15 +38,13 @@ public static class StorageDriveSelector
             return false;
         }
 
-        var preferred = GetPreferredNonSystemDrive();
-        return preferred != null;
+        return GetPreferredNonSystemDrive() != null;
     }
 
     /// <summary>按盘符排序后第一个非系统固定盘；若没有非系统盘则返回 null。</summary>
     public static DriveInfo? GetPreferredNonSystemDrive()
     {
-        var fixedDrives = GetFixedReadyDrives();
-        return fixedDrives
+        return GetFixedReadyDrives()
             .FirstOrDefault(d => !IsSystemDriveRoot(d.RootDirectory.FullName));
     }
 

@@ -7,7 +7,7 @@ public sealed class UserSettings
     public string ArchiveDirectory { get; set; } = string.Empty;
     public string PhotoExportDirectory { get; set; } = string.Empty;
     public int HttpPort { get; set; } = 19009;
-    /// <summary>头盔 / 一体机 / 客户端；空表示尚未选择。</summary>
+    /// <summary>本机服务定位（ct / dental / both）；空表示尚未选择。</summary>
     public string ServerAccessRole { get; set; } = string.Empty;
     public bool ServerAccessRoleConfigured { get; set; }
     public bool AutoStartPromptCompleted { get; set; }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace EZ_DicomWatch.Configuration;
 
@@ -109,7 +107,7 @@ public static class WatchDirectoryRootNormalizer
                 return true; // 本地磁盘根 C:\ 不允许
             }
 
-            var relative = fullPath[Path.GetPathRoot(fullPath)!.Length..].TrimStart('\\', '/');
+            var relative = fullPath[pathRoot.Length..].TrimStart('\\', '/');
             var segments = relative.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries);
             if (segments.Length == 0)
             {
