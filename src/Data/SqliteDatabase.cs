@@ -819,7 +819,7 @@ public sealed class SqliteDatabase : IDisposable
                 }
             }
 
-            return (IReadOnlyList<string>)discovered;
+            return discovered;
         }, cancellationToken);
     }
 
@@ -952,9 +952,9 @@ public sealed class SqliteDatabase : IDisposable
             await using var command = connection.CreateCommand();
             command.CommandText = enabledOnly switch
             {
-                true => "SELECT id, software_name, software_type, monitor_path, detect_method, enable,\n       status, source_file, last_dcm_count, create_time, last_check_time\nFROM ct_monitor_dir WHERE enable = 1 ORDER BY software_name, monitor_path",
-                false => "SELECT id, software_name, software_type, monitor_path, detect_method, enable,\n       status, source_file, last_dcm_count, create_time, last_check_time\nFROM ct_monitor_dir WHERE enable = 0 ORDER BY software_name, monitor_path",
-                null => "SELECT id, software_name, software_type, monitor_path, detect_method, enable,\n       status, source_file, last_dcm_count, create_time, last_check_time\nFROM ct_monitor_dir ORDER BY software_name, monitor_path",
+                true => "SELECT id, software_name, software_type, monitor_path, detect_method, enable, status, source_file, last_dcm_count, create_time, last_check_time FROM ct_monitor_dir WHERE enable = 1 ORDER BY software_name, monitor_path",
+                false => "SELECT id, software_name, software_type, monitor_path, detect_method, enable, status, source_file, last_dcm_count, create_time, last_check_time FROM ct_monitor_dir WHERE enable = 0 ORDER BY software_name, monitor_path",
+                null => "SELECT id, software_name, software_type, monitor_path, detect_method, enable, status, source_file, last_dcm_count, create_time, last_check_time FROM ct_monitor_dir ORDER BY software_name, monitor_path",
             };
 
             var results = new List<CtMonitorDirectoryRecord>();
@@ -1025,7 +1025,7 @@ public sealed class SqliteDatabase : IDisposable
             command.Parameters.AddWithValue("$type", upsert.SoftwareType);
             command.Parameters.AddWithValue("$path", upsert.MonitorPath);
             command.Parameters.AddWithValue("$method", upsert.DetectMethod);
-            command.Parameters.AddWithValue("$enable", upsert.Enable == false ? 0 : 1);
+            command.Parameters.AddWithValue("$enable", upsert.Enable ? 1 : 0);
             command.Parameters.AddWithValue("$status", status);
             command.Parameters.AddWithValue("$source", (object?)upsert.SourceFile ?? DBNull.Value);
             command.Parameters.AddWithValue("$dcm", lastDcmCount);

@@ -67,7 +67,7 @@ public static class CtMonitorPathValidator
             $"发现 {sampleCount} 个 DICOM 样例文件");
     }
 
-    public static int EstimateDicomFileCount(string root, int maxDepth = 4, int maxCount = 50_001)
+    public static int EstimateDicomFileCount(string root, int maxDepth = 4, int maxCount = MaxAutoEnableDicomEstimate + 1)
     {
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
         {
