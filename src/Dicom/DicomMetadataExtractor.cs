@@ -62,8 +62,8 @@ public sealed class DicomMetadataExtractor
             Rows = ds.GetSingleValueOrDefault(DicomTag.Rows, 0),
             Columns = ds.GetSingleValueOrDefault(DicomTag.Columns, 0),
             BitsAllocated = ds.GetSingleValueOrDefault(DicomTag.BitsAllocated, 16),
-            SliceLocation = double.TryParse(GetText(ds, DicomTag.SliceLocation), NumberStyles.Float, CultureInfo.InvariantCulture, out var slice)
-                ? slice
+            SliceLocation = double.TryParse(GetText(ds, DicomTag.SliceLocation), NumberStyles.Float, CultureInfo.InvariantCulture, out var sliceLocation)
+                ? sliceLocation
                 : null,
             Dataset = ds
         };

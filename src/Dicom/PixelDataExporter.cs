@@ -1,5 +1,4 @@
 using FellowOakDicom;
-using FellowOakDicom.Imaging;
 
 namespace EZ_DicomWatch.Dicom;
 
@@ -20,7 +19,7 @@ public static class PixelDataExporter
     /// <summary>
     /// Export one slice as a windowed JPEG (legacy 2D path).
     /// </summary>
-    public static byte[] ExportPngPixelData(string filePath, double? windowCenter, double? windowWidth)
+    public static byte[] ExportJpegPixelData(string filePath, double? windowCenter, double? windowWidth)
     {
         var renderer = new DicomImageRenderer();
         return renderer.RenderInstanceToJpeg(filePath, windowCenter, windowWidth, quality: 90);

@@ -70,7 +70,6 @@ public static class VolumeBuilder
         int dsHeight = Math.Max(1, height / downsample);
         int dsDepth = depth;
         var voxels = new short[dsWidth * dsHeight * dsDepth];
-        int step = downsample;
         int sliceStride = dsWidth * dsHeight;
 
         Parallel.For(0, dsDepth, z =>
@@ -86,8 +85,8 @@ public static class VolumeBuilder
             {
                 for (int col = 0; col < dsWidth; col++)
                 {
-                    int srcCol = Math.Min(col * step, origW - 1);
-                    int srcRow = Math.Min(row * step, origH - 1);
+                    int srcCol = Math.Min(col * downsample, origW - 1);
+                    int srcRow = Math.Min(row * downsample, origH - 1);
                     int srcIndex = srcRow * origW + srcCol;
                     voxels[destOffset + row * dsWidth + col] = huSlice[srcIndex];
                 }
@@ -195,7 +194,7 @@ public static class VolumeBuilder
         writer.Write(volume.Depth);
         writer.Write(volume.PixelSpacing.Length);
         foreach (var s in volume.PixelSpacing) writer.Write(s);
-        var rawBytes = MemoryMarshalShorts(volume.Voxels);
+        var rawBytes = ToBytes(volume.Voxels);
         writer.Write(rawBytes.Length);
         writer.Write(rawBytes);
         return ms.ToArray();
@@ -237,7 +236,7 @@ public static class VolumeBuilder
         return new MprSlice { Data = data, Width = volume.Width, Height = volume.Depth };
     }
 
-    private static byte[] MemoryMarshalShorts(short[] values)
+    private static byte[] ToBytes(short[] values)
     {
         var bytes = new byte[values.Length * 2];
         Buffer.BlockCopy(values, 0, bytes, 0, bytes.Length);
