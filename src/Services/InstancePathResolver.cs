@@ -72,7 +72,7 @@ public sealed class InstancePathResolver
         var cachePath = Path.Combine(
             Path.GetDirectoryName(archived)!,
             DecompressedFolderName,
-            Path.GetFileName(DicomArchiveHelper.ToLogicalDicomFileName(archived)));
+            DicomArchiveHelper.ToLogicalDicomFileName(archived));
         if (File.Exists(cachePath) && File.GetLastWriteTimeUtc(cachePath) >= File.GetLastWriteTimeUtc(archived))
         {
             return cachePath;

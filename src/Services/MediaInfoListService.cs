@@ -225,19 +225,19 @@ public sealed class MediaInfoListService
         var ready = manifest is { PhotoCount: > 0 }
             && (manifest.ExportMode?.Contains("planar", StringComparison.OrdinalIgnoreCase) ?? false);
 
-        IReadOnlyList<PhotoManifestEntry> photoUrls = Array.Empty<PhotoManifestEntry>();
+        IReadOnlyList<PhotoManifestEntry> photos = Array.Empty<PhotoManifestEntry>();
         if (ready)
         {
-            photoUrls = manifest!.Photos ?? Array.Empty<PhotoManifestEntry>();
+            photos = manifest!.Photos ?? Array.Empty<PhotoManifestEntry>();
         }
 
-        var abs = photoUrls
+        var photoUrls = photos
             .Select(p => string.IsNullOrWhiteSpace(p.DownloadUrl) ? $"/api/studies/{studyUid}/photos/{p.FileName}" : p.DownloadUrl)
             .Where(u => !string.IsNullOrWhiteSpace(u))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        var thumb = abs.Count > 0 ? abs[0] : null;
+        var thumb = photoUrls.Count > 0 ? photoUrls[0] : null;
 
         return new MediaInfoItem
         {
@@ -254,7 +254,7 @@ public sealed class MediaInfoListService
             InstanceCount = study.InstanceCount,
             Ready = ready,
             SourceType = "planar_jpeg",
-            StatusMessage = ready ? $"已导出 {abs.Count} 张 JPEG，可直接用 photoUrls 下载" : _photoExportService.IsPlanarPhotoExportEnabled
+            StatusMessage = ready ? $"已导出 {photoUrls.Count} 张 JPEG，可直接用 photoUrls 下载" : _photoExportService.IsPlanarPhotoExportEnabled
                 ? "平面片已入库，照片转换中"
                 : "平面片照片导出已关闭",
             CreatedAtUtc = study.CreatedAtUtc,
@@ -266,8 +266,8 @@ public sealed class MediaInfoListService
             ExportMode = "planar_jpeg",
             PhotoManifestUrl = $"/api/studies/{studyUid}/photo-manifest",
             PhotoExportReady = ready,
-            PhotoCount = abs.Count,
-            PhotoUrls = abs,
+            PhotoCount = photoUrls.Count,
+            PhotoUrls = photoUrls,
             ThumbnailUrl = thumb,
             PreviewUrl = thumb
         };

@@ -4,7 +4,6 @@ using System.Text.Json;
 using EZ_DicomWatch.Configuration;
 using EZ_DicomWatch.Data;
 using EZ_DicomWatch.Dicom;
-using EZ_DicomWatch.Services;
 using Microsoft.Extensions.Logging;
 
 namespace EZ_DicomWatch.Services;
