@@ -44,7 +44,7 @@ namespace EZ_DicomWatch.Tray
             yield return Path.Combine(AppContext.BaseDirectory, "ezlog.ico");
             yield return Path.Combine(AppContext.BaseDirectory, "Assets", "ezlog.ico");
 
-            // Walk up from the executable folder (covers bin/Debug/net8.0-windows/ → repo root).
+            // Walk up from the executable folder (covers bin/Debug/net10.0-windows/ → repo root).
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             for (var depth = 0; depth < 6 && dir is not null; depth++)
             {

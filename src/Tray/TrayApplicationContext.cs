@@ -1,5 +1,4 @@
 using EZ_DicomWatch.Configuration;
-using EZ_DicomWatch.Hosting;
 using EZ_DicomWatch.Services;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -127,8 +126,7 @@ public sealed class TrayApplicationContext : ApplicationContext
                     .ToList();
             }
 
-            var liveMode = report.UdpDiscoveryMode;
-            var mode3 = liveMode switch
+            var mode3 = report.UdpDiscoveryMode switch
             {
                 "bind_failed" => "失败",
                 "disabled" or "stopped" => "停用",
@@ -248,7 +246,7 @@ public sealed class TrayApplicationContext : ApplicationContext
             return;
         }
 
-        var app = new System.Windows.Application
+        _ = new System.Windows.Application
         {
             ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown
         };

@@ -124,7 +124,7 @@ public static class TrayBootstrap
 
             try
             {
-                var timedOut = false;
+                var scanCancelled = false;
                 splash.PauseScanConfirmed += OnPauseScan;
                 try
                 {
@@ -151,7 +151,7 @@ public static class TrayBootstrap
                     if (scanCts.IsCancellationRequested || scanTask.IsCanceled ||
                         (scanTask.Exception?.InnerExceptions.Any(e => e is OperationCanceledException) == true))
                     {
-                        timedOut = true;
+                        scanCancelled = true;
                     }
                     else if (!scanTask.IsFaulted || scanTask.Exception?.GetBaseException() is OperationCanceledException)
                     {
@@ -177,7 +177,7 @@ public static class TrayBootstrap
                         }
                     }
 
-                    if (timedOut)
+                    if (scanCancelled)
                     {
                         splash.SetStatus("正在改为手动配置…");
                         Application.DoEvents();
