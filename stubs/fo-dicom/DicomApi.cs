@@ -312,7 +312,6 @@ namespace FellowOakDicom.Imaging
                     $"压缩像素数据（传输语法 {syntax.UID.UID}）无可用解码器 / no decoder for compressed pixel data (transfer syntax {syntax.UID.UID}).");
             }
             int bitsAllocated = dataset.GetSingleValueOrDefault(DicomTag.BitsAllocated, 0);
-            int bitsStored = dataset.GetSingleValueOrDefault(DicomTag.BitsStored, bitsAllocated);
             return new DicomPixelData
             {
                 _dataset = dataset,
@@ -320,7 +319,7 @@ namespace FellowOakDicom.Imaging
                 Height = dataset.GetSingleValueOrDefault(DicomTag.Rows, 0),
                 NumberOfFrames = Math.Max(1, dataset.GetSingleValueOrDefault(DicomTag.NumberOfFrames, 1)),
                 BitsAllocated = bitsAllocated,
-                BitsStored = bitsStored,
+                BitsStored = dataset.GetSingleValueOrDefault(DicomTag.BitsStored, bitsAllocated),
                 SamplesPerPixel = dataset.GetSingleValueOrDefault(DicomTag.SamplesPerPixel, 1),
                 PixelRepresentation = dataset.GetSingleValueOrDefault(DicomTag.PixelRepresentation, PixelRepresentation.Unsigned)
             };

@@ -43,10 +43,10 @@ public sealed class CompressedPixelTests
         };
         Assert.True(await ServiceProcess.EventuallyAsync(async () =>
         {
-            foreach (var (spec, study) in sops)
+            foreach (var (spec, sopUids) in sops)
             {
                 using var response = await http.GetAsync($"/api/studies/{spec.StudyInstanceUid}/instances");
-                if (!response.IsSuccessStatusCode || JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetArrayLength() != study.Length)
+                if (!response.IsSuccessStatusCode || JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetArrayLength() != sopUids.Length)
                 {
                     return false;
                 }

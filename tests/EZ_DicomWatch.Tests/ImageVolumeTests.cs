@@ -50,19 +50,19 @@ public sealed class ImageVolumeFixture : IAsyncLifetime
 
 public sealed class ImageVolumeTests : IClassFixture<ImageVolumeFixture>
 {
-    private readonly ImageVolumeFixture _f;
+    private readonly ImageVolumeFixture _fixture;
     private readonly HttpClient _http;
 
     public ImageVolumeTests(ImageVolumeFixture fixture)
     {
-        _f = fixture;
+        _fixture = fixture;
         _http = fixture.Service.Http;
     }
 
     [Fact]
     public async Task InstanceServesHeaderRawHuAndRenderedSlices()
     {
-        var sop = _f.Sops[2];
+        var sop = _fixture.Sops[2];
         Assert.Contains(sop, await _http.GetStringAsync($"/api/instances/{sop}/metadata"));
 
         var raw = await _http.GetByteArrayAsync($"/api/instances/{sop}/pixeldata");
@@ -92,7 +92,7 @@ public sealed class ImageVolumeTests : IClassFixture<ImageVolumeFixture>
     [Fact]
     public async Task VolumeIsDownsampledHuWithRangesAndMatchingJson()
     {
-        var study = $"/api/studies/{_f.StudyUid}";
+        var study = $"/api/studies/{_fixture.StudyUid}";
         using var json = JsonDocument.Parse(await _http.GetStringAsync($"{study}/volume.json?downsample=2"));
         var meta = json.RootElement;
         Assert.Equal((8, 8, 2, 4, 256, 2), (meta.GetProperty("dimX").GetInt32(), meta.GetProperty("dimY").GetInt32(),
@@ -138,7 +138,7 @@ public sealed class ImageVolumeTests : IClassFixture<ImageVolumeFixture>
     [Fact]
     public async Task VolumeBenchmarkReportsMeasuredRunsForStudyAndDirectory()
     {
-        foreach (var query in new[] { $"studyUid={_f.StudyUid}", $"directory={Uri.EscapeDataString(_f.Service.WatchDirectory)}" })
+        foreach (var query in new[] { $"studyUid={_fixture.StudyUid}", $"directory={Uri.EscapeDataString(_fixture.Service.WatchDirectory)}" })
         {
             using var response = await _http.PostAsync($"/api/admin/volume-benchmark?{query}&downsample=1&runs=2", null);
             using var report = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
