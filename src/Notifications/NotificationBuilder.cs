@@ -24,11 +24,17 @@ public static class NotificationBuilder
         return value.Length == 0 ? "未知" : value;
     }
 
-    /// <summary>照片清单中的下载地址（缺省时按文件名拼出 /api/studies/{uid}/photos/{name}）。</summary>
+    /// <summary>照片的下载地址（缺省时按文件名拼出 /api/studies/{uid}/photos/{name}）。</summary>
+    public static string GetPhotoUrl(string studyInstanceUid, PhotoManifestEntry photo)
+    {
+        return string.IsNullOrWhiteSpace(photo.DownloadUrl) ? $"/api/studies/{studyInstanceUid}/photos/{photo.FileName}" : photo.DownloadUrl;
+    }
+
+    /// <summary>照片清单中的下载地址。</summary>
     public static IReadOnlyList<string> BuildPhotoUrls(string studyInstanceUid, StudyPhotoManifest? photoManifest)
     {
         return (photoManifest?.Photos ?? Array.Empty<PhotoManifestEntry>())
-            .Select(p => string.IsNullOrWhiteSpace(p.DownloadUrl) ? $"/api/studies/{studyInstanceUid}/photos/{p.FileName}" : p.DownloadUrl)
+            .Select(p => GetPhotoUrl(studyInstanceUid, p))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -37,8 +43,7 @@ public static class NotificationBuilder
     public static string FindPhotoUrl(string studyInstanceUid, StudyPhotoManifest? photoManifest, string fileType)
     {
         var photo = photoManifest?.Photos?.FirstOrDefault(p => p.FileType == fileType);
-        return photo is null ? string.Empty
-            : string.IsNullOrWhiteSpace(photo.DownloadUrl) ? $"/api/studies/{studyInstanceUid}/photos/{photo.FileName}" : photo.DownloadUrl;
+        return photo is null ? string.Empty : GetPhotoUrl(studyInstanceUid, photo);
     }
 
     public static StudyNotification BuildStudyNotification(

@@ -232,7 +232,7 @@ public sealed class MediaInfoListService
         }
 
         var photoUrls = photos
-            .Select(p => string.IsNullOrWhiteSpace(p.DownloadUrl) ? $"/api/studies/{studyUid}/photos/{p.FileName}" : p.DownloadUrl)
+            .Select(p => NotificationBuilder.GetPhotoUrl(studyUid, p))
             .Where(u => !string.IsNullOrWhiteSpace(u))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -358,7 +358,7 @@ public sealed class MediaInfoListService
 
             var planarUrls = photosReady
                 ? (photoManifest!.Photos ?? Array.Empty<PhotoManifestEntry>())
-                    .Select(p => string.IsNullOrWhiteSpace(p.DownloadUrl) ? $"/api/studies/{studyUid}/photos/{p.FileName}" : p.DownloadUrl)
+                    .Select(p => NotificationBuilder.GetPhotoUrl(studyUid, p))
                     .Where(u => !string.IsNullOrWhiteSpace(u))
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList()

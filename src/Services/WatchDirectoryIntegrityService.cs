@@ -62,7 +62,7 @@ public sealed class WatchDirectoryIntegrityService
                 uniqueInstances += st.InstanceCount;
             }
         }
-        while (studyPage.Items.Count > 0 && (page - 1) * studyPage.PageSize < studyPage.TotalCount);
+        while (studyPage.Items.Count == studyPage.PageSize); // 不满一页即为最后一页
 
         totals.UniqueStudyCount = studyPage.TotalCount;
         totals.UniqueInstanceCount = uniqueInstances;
